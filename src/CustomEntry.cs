@@ -1,0 +1,12 @@
+using Xamarin.Forms;
+
+namespace Telnevex
+{
+    public class CustomEntry : Entry
+    {
+        public CustomEntry()
+        {
+
+        }
+    }
+}

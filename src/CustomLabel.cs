@@ -1,0 +1,13 @@
+using Xamarin.Forms;
+
+namespace Telnevex
+{
+    public class CustomLabel : Label
+    {
+        public CustomLabel()
+        {
+
+        }
+    }
+
+}

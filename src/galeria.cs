@@ -1,0 +1,9 @@
+using Xamarin.Forms;
+
+namespace Telnevex
+{
+    public class galeria
+    {
+        public ImageSource source { get; set; }
+    }
+}
