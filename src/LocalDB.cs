@@ -688,6 +688,14 @@ namespace Telnevex
             }
         }
 
+        public int SaveOrReplaceItem(object item)
+        {
+            lock (locker)
+            {
+                return database.InsertOrReplace(item);
+            }
+        }
+
         public int SaveAllItems<T>(IEnumerable<T> list)
         {
             lock (locker)

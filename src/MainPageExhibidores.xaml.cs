@@ -9,7 +9,6 @@ using Plugin.Connectivity;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Rg.Plugins.Popup.Extensions;
-using Telnevex.BaseDatos;
 using Telnevex.Interfaces;
 
 namespace Telnevex

@@ -7,7 +7,6 @@ using System;
 using System.Linq;
 using Xamarin.Essentials;
 using Plugin.Permissions.Abstractions;
-using Plugin.CurrentActivity;
 
 namespace Telnevex
 {

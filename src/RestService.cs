@@ -11,7 +11,7 @@ namespace Telnevex
     public class RestService
     {
 
-        public static async Task<string> CallRest(string methodUri, string param, bool isGet = false)
+        public static async Task<string> CallRest(string methodUri, string param = "", bool isGet = false)
         {
             try
             {

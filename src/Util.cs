@@ -1154,7 +1154,7 @@ namespace Telnevex
             return regex.Success;
         }
 
-        public static async Task<bool> PostLog(string msg, string severidad, string usuario = "")
+        public static async Task<bool> PostLog(string msg, string severidad = "", string usuario = "")
         {
             return true;
         }

@@ -1,0 +1,7 @@
+namespace Telnevex.Interfaces
+{
+    public interface IShare
+    {
+        void ShareText(string title, string text);
+    }
+}

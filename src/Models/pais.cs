@@ -1,0 +1,8 @@
+namespace Telnevex.Models
+{
+    public class pais
+    {
+        public string codigo { get; set; }
+        public string nombre { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Telnevex
+{
+    public class config
+    {
+        public int id { get; set; }
+        public string valor { get; set; }
+    }
+}
