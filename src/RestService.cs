@@ -199,7 +199,7 @@ namespace Telnevex
         public const string subcategorias_cl_URI = "subcategorias_new";
         public const string packs_cl_URI = "promociones_y_packs_new";
 
-        private static string baseURL = "https://storage.googleapis.com/catalog-bucket/pim";
+        public static string baseURL = "https://storage.googleapis.com/catalog-bucket/pim";
         public static string phpURI = App.UrlRoot + "service.php";
         public static string rootURI = App.UrlRoot ?? "";
         public static string emailURI = baseURL + "/" + App.Pais + "/product-img-shot-alta/";
