@@ -47,6 +47,7 @@ namespace Rg.Plugins.Popup.Services
         {
             stack.Add(page);
             page.Parent = Application.Current;
+            page.IsPlatformEnabled = true;
             Console.WriteLine("[popup] " + page.GetType().Name);
             page.SendAppearing();
             return Task.CompletedTask;

@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using Telnevex.Droid;
+using Telnevex.Server;
+using Telnevex.StandIn;
+using Xamarin.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Telnevex.Tests
+{
+    /// <summary>
+    /// A phone with the app freshly installed: its own data folder, the server stand-in, and the
+    /// app started by the start program on the stand-in platform.
+    /// </summary>
+    public sealed class Phone : IAsyncDisposable
+    {
+        static Dictionary<FieldInfo, object> initial;
+
+        public Backend Backend { get; private set; }
+        public Platform Platform { get; private set; }
+        string home;
+
+        public static async Task<Phone> Start(Action<Store> data = null, string platform = "Android")
+        {
+            var phone = new Phone();
+            phone.home = Directory.CreateTempSubdirectory("telnevex").FullName;
+            ResetStatics();
+            phone.Backend = await Backend.Start();
+            data?.Invoke(phone.Backend.Store);
+            var settings = new Dictionary<string, string> { ["TELNEVEX_SERVER"] = phone.Backend.Url, ["TELNEVEX_PLATFORM"] = platform, ["TELNEVEX_DATA"] = phone.home };
+            phone.Platform = MainActivity.OnCreate(name => settings.TryGetValue(name, out var value) ? value : null);
+            phone.Platform.Dialogs.Clear();
+            phone.Platform.Errors.Clear();
+            return phone;
+        }
+
+        /// <summary>The app's static fields as a new process has them.</summary>
+        static void ResetStatics()
+        {
+            var fields = typeof(App).Assembly.GetTypes().SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                .Where(f => !f.IsLiteral && !f.IsInitOnly && !f.FieldType.IsSubclassOf(typeof(Delegate)));
+            if (initial == null)
+                initial = fields.ToDictionary(f => f, f => f.GetValue(null));
+            foreach (var field in initial)
+                field.Key.SetValue(null, field.Value);
+        }
+
+        /// <summary>Waits until the country page has read the server's config.</summary>
+        public Task Started() => Until(() => App.UrlRoot == Backend.Url + "files/", "the config");
+
+        public Task<T> On<T>(Func<T> func) => Platform.Invoke(func);
+
+        /// <summary>Waits for a page of this type on screen.</summary>
+        public async Task<T> Screen<T>() where T : Page
+        {
+            Assert.True(await Platform.WaitFor(() => Platform.Screen is T), "screen: " + Platform.Screen?.GetType().Name + "\n" + string.Join("\n", Platform.Dialogs));
+            return (T)await On(() => Platform.Screen);
+        }
+
+        public async Task Until(Func<bool> condition, string what = "")
+        {
+            Assert.True(await Platform.WaitFor(condition), "waited for " + what + "\n" + string.Join("\n", Platform.Dialogs));
+        }
+
+        /// <summary>Waits for a dialog holding this text, and gives its printed line.</summary>
+        public async Task<string> Dialog(string text)
+        {
+            await Until(() => { lock (Platform.Dialogs) return Platform.Dialogs.Any(d => d.Contains(text)); }, "a dialog with " + text);
+            lock (Platform.Dialogs)
+                return Platform.Dialogs.Last(d => d.Contains(text));
+        }
+
+        public Task Tap(Page page, string name) => Platform.Tap(page.FindByName<View>(name));
+
+        public Task Type(Page page, string name, string text) => On(() => page.FindByName<InputView>(name).Text = text);
+
+        public async ValueTask DisposeAsync()
+        {
+            await Platform.Invoke(Platform.Unload);
+            await Backend.DisposeAsync();
+            Directory.Delete(home, true);
+            Assert.True(Platform.Errors.Count == 0, string.Join("\n", Platform.Errors));
+        }
+    }
+}
