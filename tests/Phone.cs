@@ -54,6 +54,25 @@ namespace Telnevex.Tests
         /// <summary>Waits until the country page has read the server's config.</summary>
         public Task Started() => Until(() => App.UrlRoot == Backend.Url + "files/", "the config");
 
+        /// <summary>Chooses the country and waits for the login page.</summary>
+        public async Task<LoginPage> LoginPage(string pais)
+        {
+            var country = await Screen<CountryPage>();
+            await Started();
+            await Tap(country, pais == "ar" ? "btnArg" : pais == "cl" ? "btnChi" : "btnUru");
+            return await Screen<LoginPage>();
+        }
+
+        /// <summary>Logs in as the active user of the country and waits for the menu.</summary>
+        public async Task<MenuPage> LogIn(string pais)
+        {
+            var login = await LoginPage(pais);
+            await Type(login, "txtUsuario", "vendedor");
+            await Type(login, "txtContraseña", "Ventas.2026!");
+            await Tap(login, "btnIngresar");
+            return await Screen<MenuPage>();
+        }
+
         public Task<T> On<T>(Func<T> func) => Platform.Invoke(func);
 
         /// <summary>Waits for a page of this type on screen.</summary>
