@@ -258,6 +258,8 @@ namespace Telnevex
         }
         public void CleanManuales()
         {
+            database.DeleteAll<manuales_cat>();
+            database.DeleteAll<manuales_subcat>();
             database.DeleteAll<manuales_detalle>();
             database.DeleteAll<manuales_imagen>();
         }
