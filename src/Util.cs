@@ -1052,9 +1052,8 @@ namespace Telnevex
                                     image = DownloadImage(RestURL.rootURI + url);
                                     var img = new manuales_imagen();
                                     // The page row key is the detail id's digits followed by the
-                                    // page digits, so detail 7 with page 2 gives 72. The existence
-                                    // check also matches on id_subcategoria.
-                                    var existeImg = App.Database.GetImagenesManual().Any(x => x.id_subcategoria == item.id_subcategoria && x.id_detalle == Convert.ToInt32(item.id.ToString() + i.ToString()));
+                                    // page digits, so detail 7 with page 2 gives 72.
+                                    var existeImg = App.Database.GetImagenesManual().Any(x => x.id_detalle == Convert.ToInt32(item.id.ToString() + i.ToString()));
 
                                     if (!existeImg)
                                     {
@@ -1309,7 +1308,7 @@ namespace Telnevex
                     {
                         Console.WriteLine("***************RETRY1: " + retry.ToString() + " - " + url);
                         var reintento = await DownloadImageAsync(url, retry);
-                        Console.WriteLine("***************OK2: " + retry.ToString() + " - " + url + " - " + reintento.Length.ToString())  ;
+                        Console.WriteLine("***************OK2: " + retry.ToString() + " - " + url + " - " + (reintento?.Length ?? 0).ToString())  ;
                         return reintento;
                     }
                 }
@@ -1323,7 +1322,7 @@ namespace Telnevex
                     {
                         Console.WriteLine("***************RETRY2: " + retry.ToString() + " - " + url);
                         var reintento = await DownloadImageAsync(url, retry);
-                        Console.WriteLine("***************OK3: " + retry.ToString() + " - " + url + " - " + reintento.Length.ToString())  ;
+                        Console.WriteLine("***************OK3: " + retry.ToString() + " - " + url + " - " + (reintento?.Length ?? 0).ToString())  ;
                         return reintento;
                     }
                     else
@@ -1361,7 +1360,7 @@ namespace Telnevex
                     {
                         Console.WriteLine("***************RETRY1: " + retry.ToString() + " - " + url);
                         var reintento = DownloadImage(url, retry);
-                        Console.WriteLine("***************OK2: " + retry.ToString() + " - " + url + " - " + reintento.Length.ToString())  ;
+                        Console.WriteLine("***************OK2: " + retry.ToString() + " - " + url + " - " + (reintento?.Length ?? 0).ToString())  ;
                         return reintento;
                     }
                 }
@@ -1376,7 +1375,7 @@ namespace Telnevex
                     {
                         Console.WriteLine("***************RETRY2: " + retry.ToString() + " - " + url);
                         var reintento = DownloadImage(url, retry);
-                        Console.WriteLine("***************OK3: " + retry.ToString() + " - " + url + " - " + reintento.Length.ToString())  ;
+                        Console.WriteLine("***************OK3: " + retry.ToString() + " - " + url + " - " + (reintento?.Length ?? 0).ToString())  ;
                         return reintento;
                     }
                     else

@@ -180,9 +180,9 @@ namespace Telnevex.StandIn
             pages.Add(page);
             if (page is MasterDetailPage drawer)
             {
+                OnScreen(drawer.Detail, pages);
                 if (drawer.IsPresented)
                     OnScreen(drawer.Master, pages);
-                OnScreen(drawer.Detail, pages);
             }
             else if (page is NavigationPage navigation)
                 OnScreen(navigation.CurrentPage, pages);
