@@ -1615,7 +1615,7 @@ namespace Telnevex
             gestCompartir.Tapped += async (s, e) =>
             {
                // Disabled while working so repeated taps do not start several shares. Every exit
-               // path re-enables the button except the catch.
+               // path re-enables the button.
                compartir.IsEnabled = false;
                 try {
                     if (CrossConnectivity.Current.IsConnected)
@@ -1664,6 +1664,7 @@ namespace Telnevex
                 {
                     UserDialogs.Instance.HideLoading();
                     await DisplayAlert("Telnevex", "Ocurrió un error al compartir la imagen.", "Aceptar");
+                    compartir.IsEnabled = true;
                 }
             };
             compartir.GestureRecognizers.Add(gestCompartir);

@@ -29,7 +29,7 @@ namespace Telnevex.Tests
             Assert.Equal("ar", Settings.PaisSettings);
             Assert.Equal(new[] { "Aurora", "Brisa Fresca" }, App.Database.GetMarcas(true).Select(m => m.nombre));
             Assert.NotNull(App.Database.GetMarcas(true)[0].imagen);
-            Assert.Equal((3, 2, 3, 3), (App.Database.GetSubcategorias().Count, App.Database.GetCategorias(true).Count, App.Database.GetHomeList(true).Count, App.Database.GetCatalogoAll().Count));
+            Assert.Equal((3, 2, 3, 4), (App.Database.GetSubcategorias().Count, App.Database.GetCategorias(true).Count, App.Database.GetHomeList(true).Count, App.Database.GetCatalogoAll().Count));
             Assert.Equal((1, 2, 2), (App.Database.GetManualesCat(true).Count, App.Database.GetManualesSubcat(true).Count, App.Database.GetManualesDetalle(true).Count));
             var imagenes = App.Database.GetImagenesManual();
             Assert.Single(imagenes, i => i.id_subcategoria == 12);

@@ -95,6 +95,39 @@ namespace Telnevex.Tests
                 return Platform.Dialogs.Last(d => d.Contains(text));
         }
 
+        /// <summary>Touches the first visible element that matches: the view under it that takes taps.</summary>
+        public async Task TapOn(Element root, Func<Element, bool> what, string description)
+        {
+            var view = await On(() => Visible(root).Where(what)
+                .Select(e => Ancestors(e).OfType<View>().FirstOrDefault(v => v.GestureRecognizers.OfType<TapGestureRecognizer>().Any()))
+                .FirstOrDefault(v => v != null));
+            Assert.True(view != null, "nothing to tap: " + description);
+            await Platform.Tap(view);
+        }
+
+        public Task TapText(Element root, string text) => TapOn(root, e => e is Label label && label.Text == text, text);
+
+        public Task TapImage(Element root, string file) => TapOn(root, e => e is Image image && image.Source is FileImageSource f && f.File == file, file);
+
+        public static IEnumerable<Element> Visible(Element element)
+        {
+            if (element is VisualElement visual && !visual.IsVisible)
+                yield break;
+            yield return element;
+            foreach (var child in ((IElementController)element).LogicalChildren)
+                foreach (var e in Visible(child))
+                    yield return e;
+        }
+
+        static IEnumerable<Element> Ancestors(Element element)
+        {
+            for (; element != null; element = element.Parent)
+                yield return element;
+        }
+
+        /// <summary>What the page shows, as the platform prints it.</summary>
+        public Task<string> Shows(Page page) => On(() => Platform.Render(page));
+
         public Task Tap(Page page, string name) => Platform.Tap(page.FindByName<View>(name));
 
         public Task Type(Page page, string name, string text) => On(() => page.FindByName<InputView>(name).Text = text);

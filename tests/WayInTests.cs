@@ -56,7 +56,7 @@ namespace Telnevex.Tests
             Assert.False(string.IsNullOrEmpty(App.Token));
             Assert.Equal("99", App.Database.GetUsuario(1).rol);
             Assert.Equal(("vendedor", "Ventas.2026!"), (Settings.UsernameSettings, Settings.PasswordSettings));
-            Assert.Equal(3, App.Database.GetCatalogoAll().Count);
+            Assert.Equal(4, App.Database.GetCatalogoAll().Count);
             var master = await phone.On(() => App.menu.Master);
             Assert.Equal("VENDEDOR", await phone.On(() => master.FindByName<Label>("lblUsuario").Text));
         }
