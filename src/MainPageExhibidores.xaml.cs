@@ -615,6 +615,7 @@ namespace Telnevex
                     HorizontalTextAlignment = TextAlignment.Start
                 }
             );
+            lblCodigoTitle.Children.Add(new StackLayout { Orientation = StackOrientation.Horizontal, Children = { lblInfoTitle, imgHelpCluster } });
             var lblMedidasTitle = new StackLayout { Spacing = 0, HorizontalOptions = LayoutOptions.FillAndExpand };
             lblMedidasTitle.Children.Add(
                 new CustomLabel
@@ -729,7 +730,7 @@ namespace Telnevex
             TapShare.Tapped += async (s, e) =>
             {
                 // The label is disabled while sharing so a second tap is not handled during the
-                // request. Each branch that finishes normally enables it again.
+                // request. Each branch enables it again.
                 compartir.IsEnabled = false;
                 try
                 {
@@ -782,6 +783,7 @@ namespace Telnevex
                 {
                     UserDialogs.Instance.HideLoading();
                     await DisplayAlert("Telnevex", "Ocurrió un error al compartir la imagen.", "Aceptar");
+                    compartir.IsEnabled = true;
                 }
             };
             compartir.GestureRecognizers.Add(TapShare);
