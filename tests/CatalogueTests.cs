@@ -80,7 +80,7 @@ namespace Telnevex.Tests
             await phone.TapText(page, "Bebidas");
             await phone.Platform.Tap((await Tiles(phone, page))[0]);
             await phone.TapText(page, "JUGOS");
-            int Bullet() => Phone.Visible(page).OfType<Image>().Select(i => (i.Source as FileImageSource)?.File).Where(f => f == "dot_c" || f == "dot_g").ToList().IndexOf("dot_c");
+            int Bullet() => Phone.Bullet(page);
             Assert.Equal(0, await phone.On(Bullet));
 
             await phone.TapImage(page, "right2.png");

@@ -9,19 +9,11 @@ namespace Telnevex.Tests
     /// <summary>The iOS way in, which config id 3 turns on: the prelogin page.</summary>
     public class GuestTests
     {
-        static async Task<PreloginPage> Prelogin(Phone phone, string pais)
-        {
-            var country = await phone.Screen<CountryPage>();
-            await phone.Started();
-            await phone.Tap(country, pais == "ar" ? "btnArg" : pais == "cl" ? "btnChi" : "btnUru");
-            return await phone.Screen<PreloginPage>();
-        }
-
         [Fact]
         public async Task EnteringAsGuestSyncsTheOldApi()
         {
             await using var phone = await Phone.Start(platform: "iOS");
-            var prelogin = await Prelogin(phone, "ar");
+            var prelogin = await phone.Country<PreloginPage>("ar");
 
             await phone.Tap(prelogin, "btnInvitado");
             await phone.Screen<MenuPage>();
@@ -41,7 +33,7 @@ namespace Telnevex.Tests
         public async Task TheNextGuestSyncAndACountryChangeSyncAgain()
         {
             await using var phone = await Phone.Start(platform: "iOS");
-            var prelogin = await Prelogin(phone, "ar");
+            var prelogin = await phone.Country<PreloginPage>("ar");
             await phone.Tap(prelogin, "btnInvitado");
             var menu = await phone.Screen<MenuPage>();
 
@@ -61,7 +53,7 @@ namespace Telnevex.Tests
             await phone.Tap(master, "btnOpcion7");
             var login = await phone.Screen<LoginPage>();
             await phone.Tap(login, "btnVolver");
-            prelogin = await Prelogin(phone, "uy");
+            prelogin = await phone.Country<PreloginPage>("uy");
             await phone.Tap(prelogin, "btnInvitado");
             await phone.Dialog("El cambio de país requiere sincronizar nuevamente");
             await phone.Screen<MenuPage>();
@@ -74,7 +66,7 @@ namespace Telnevex.Tests
         public async Task Registering()
         {
             await using var phone = await Phone.Start(platform: "iOS");
-            var prelogin = await Prelogin(phone, "cl");
+            var prelogin = await phone.Country<PreloginPage>("cl");
             await phone.Tap(prelogin, "btnRegistro");
             var page = await phone.Screen<RegisterPage>();
 
@@ -105,7 +97,7 @@ namespace Telnevex.Tests
         public async Task LeavingTheConfirmationKeepsTheFirstTwoPages()
         {
             await using var phone = await Phone.Start(platform: "iOS");
-            var prelogin = await Prelogin(phone, "cl");
+            var prelogin = await phone.Country<PreloginPage>("cl");
             await phone.Tap(prelogin, "btnRegistro");
             var register = await phone.Screen<RegisterPage>();
             await phone.On(() => register.Navigation.PushAsync(new ConfirmationPage()));
@@ -120,7 +112,7 @@ namespace Telnevex.Tests
         public async Task StartingASessionOpensTheLogin()
         {
             await using var phone = await Phone.Start(platform: "iOS");
-            var prelogin = await Prelogin(phone, "ar");
+            var prelogin = await phone.Country<PreloginPage>("ar");
             await phone.Tap(prelogin, "btnIniciar");
             var login = await phone.Screen<LoginPage>();
 

@@ -54,14 +54,16 @@ namespace Telnevex.Tests
         /// <summary>Waits until the country page has read the server's config.</summary>
         public Task Started() => Until(() => App.UrlRoot == Backend.Url + "files/", "the config");
 
-        /// <summary>Chooses the country and waits for the login page.</summary>
-        public async Task<LoginPage> LoginPage(string pais)
+        /// <summary>Chooses the country on the country page and waits for the page it opens.</summary>
+        public async Task<T> Country<T>(string pais) where T : Page
         {
             var country = await Screen<CountryPage>();
             await Started();
             await Tap(country, pais == "ar" ? "btnArg" : pais == "cl" ? "btnChi" : "btnUru");
-            return await Screen<LoginPage>();
+            return await Screen<T>();
         }
+
+        public Task<LoginPage> LoginPage(string pais) => Country<LoginPage>(pais);
 
         /// <summary>Logs in as the active user of the country and waits for the menu.</summary>
         public async Task<MenuPage> LogIn(string pais)
@@ -124,6 +126,9 @@ namespace Telnevex.Tests
             for (; element != null; element = element.Parent)
                 yield return element;
         }
+
+        /// <summary>Which image of a carousel is shown: the index of the current bullet.</summary>
+        public static int Bullet(Element card) => Visible(card).OfType<Image>().Select(i => (i.Source as FileImageSource)?.File).Where(f => f == "dot_c" || f == "dot_g").ToList().IndexOf("dot_c");
 
         /// <summary>What the page shows, as the platform prints it.</summary>
         public Task<string> Shows(Page page) => On(() => Platform.Render(page));

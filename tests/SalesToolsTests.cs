@@ -20,8 +20,6 @@ namespace Telnevex.Tests
             return await phone.Screen<T>();
         }
 
-        static int Bullet(Element card) => Phone.Visible(card).OfType<Image>().Select(i => (i.Source as FileImageSource)?.File).Where(f => f == "dot_c" || f == "dot_g").ToList().IndexOf("dot_c");
-
         [Fact]
         public async Task BrowsingTheDisplays()
         {
@@ -32,9 +30,9 @@ namespace Telnevex.Tests
             await phone.TapText(page, "Exhibidores");
             Assert.Contains("Exhibidor de piso", await phone.Shows(page));
             await phone.TapImage(page, "right2.png");
-            await phone.Until(() => Bullet(page) == 1, "the second image");
+            await phone.Until(() => Phone.Bullet(page) == 1, "the second image");
             await phone.TapImage(page, "left2.png");
-            await phone.Until(() => Bullet(page) == 0, "the first image");
+            await phone.Until(() => Phone.Bullet(page) == 0, "the first image");
 
             await phone.TapOn(page, e => e is Image i && i.Source is StreamImageSource && i.GestureRecognizers.Any(), "the display's image");
             var zoom = await phone.Screen<PopupPage>();

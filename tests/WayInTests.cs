@@ -26,11 +26,7 @@ namespace Telnevex.Tests
         public async Task OnIOSWithTheLoginConfigACountryOpensThePrelogin()
         {
             await using var phone = await Phone.Start(platform: "iOS");
-            var country = await phone.Screen<CountryPage>();
-            await phone.Started();
-
-            await phone.Tap(country, "btnUru");
-            var prelogin = await phone.Screen<PreloginPage>();
+            var prelogin = await phone.Country<PreloginPage>("uy");
             Assert.True(await phone.On(() => prelogin.FindByName<View>("btnInvitado").IsVisible));
         }
 
@@ -61,15 +57,21 @@ namespace Telnevex.Tests
             Assert.Equal("VENDEDOR", await phone.On(() => master.FindByName<Label>("lblUsuario").Text));
         }
 
-        [Fact]
-        public async Task ANewUserSetsItsPasswordAndThenLogsIn()
+        /// <summary>Logs in as the user that must set its password first.</summary>
+        static async Task<(LoginPage, PasswordPage)> NewUser(Phone phone)
         {
-            await using var phone = await Phone.Start();
             var login = await phone.LoginPage("ar");
             await phone.Type(login, "txtUsuario", "nuevo");
             await phone.Type(login, "txtContraseña", "temporal");
             await phone.Tap(login, "btnIngresar");
-            var password = await phone.Screen<PasswordPage>();
+            return (login, await phone.Screen<PasswordPage>());
+        }
+
+        [Fact]
+        public async Task ANewUserSetsItsPasswordAndThenLogsIn()
+        {
+            await using var phone = await Phone.Start();
+            var (login, password) = await NewUser(phone);
 
             await phone.Type(password, "txtContraseña", "Nueva.Clave1");
             await phone.Type(password, "txtContraseña2", "Nueva.Clave2");
@@ -95,11 +97,7 @@ namespace Telnevex.Tests
         public async Task APasswordOutsideTheRulesIsRefused(string clave, string alerta)
         {
             await using var phone = await Phone.Start();
-            var login = await phone.LoginPage("ar");
-            await phone.Type(login, "txtUsuario", "nuevo");
-            await phone.Type(login, "txtContraseña", "temporal");
-            await phone.Tap(login, "btnIngresar");
-            var password = await phone.Screen<PasswordPage>();
+            var (login, password) = await NewUser(phone);
 
             await phone.Type(password, "txtContraseña", clave);
             await phone.Type(password, "txtContraseña2", clave);
