@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Rg.Plugins.Popup.Services;
 using Telnevex.Droid;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Plugin.Connectivity;
 using Telnevex.StandIn;
@@ -39,7 +38,7 @@ namespace Telnevex.Tests
         [Fact]
         public async Task OnIOSTheConfigAddsCouponsAndShopAndHidesManualsForOtherCountries()
         {
-            await using var phone = await Phone.Start(store => StartTests.Config(store, 3, "0"), "iOS");
+            await using var phone = await Phone.Start(store => Phone.Config(store, 3, "0"), "iOS");
             var menu = await phone.LogIn("cl");
             Assert.False(await phone.On(() => menu.FindByName<View>("frame2").IsVisible));
             Assert.True(await phone.On(() => menu.FindByName<View>("gridInferior").IsVisible));

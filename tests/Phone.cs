@@ -40,6 +40,12 @@ namespace Telnevex.Tests
             return phone;
         }
 
+        /// <summary>Sets the value of a config row on the server.</summary>
+        public static void Config(Store store, int id, string valor)
+        {
+            store.Data["config"].AsArray().First(c => (int)c["id"] == id)["valor"] = valor;
+        }
+
         /// <summary>The app's static fields as a new process has them.</summary>
         static void ResetStatics()
         {

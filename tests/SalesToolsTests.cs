@@ -119,7 +119,7 @@ namespace Telnevex.Tests
         [Fact]
         public async Task TheCouponsOfTheNewestProducts()
         {
-            await using var phone = await Phone.Start(store => StartTests.Config(store, 3, "0"), "iOS");
+            await using var phone = await Phone.Start(store => Phone.Config(store, 3, "0"), "iOS");
             var menu = await phone.LogIn("ar");
             await phone.Tap(menu, "frame3");
             var page = await phone.Screen<CouponPage>();
@@ -139,7 +139,7 @@ namespace Telnevex.Tests
         [Fact]
         public async Task FillingTheShopCart()
         {
-            await using var phone = await Phone.Start(store => StartTests.Config(store, 3, "0"), "iOS");
+            await using var phone = await Phone.Start(store => Phone.Config(store, 3, "0"), "iOS");
             var menu = await phone.LogIn("ar");
             await phone.Tap(menu, "btnShop");
             var page = await phone.Screen<ShopPage>();

@@ -1,10 +1,8 @@
 using System.IO;
 using System.Linq;
-using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Plugin.LatestVersion;
 using Telnevex.Droid;
-using Telnevex.Server;
 using Xamarin.Forms;
 using Xunit;
 
@@ -12,15 +10,10 @@ namespace Telnevex.Tests
 {
     public class StartTests
     {
-        public static void Config(Store store, int id, string valor)
-        {
-            store.Data["config"].AsArray().First(c => (int)c["id"] == id)["valor"] = valor;
-        }
-
         [Fact]
         public async Task CountryPageShowsTheCountriesOfTheConfig()
         {
-            await using var phone = await Phone.Start(store => Config(store, 13, "ar,uy"));
+            await using var phone = await Phone.Start(store => Phone.Config(store, 13, "ar,uy"));
             var page = await phone.Screen<CountryPage>();
 
             await phone.Until(() => !page.FindByName<Image>("btnChi").IsVisible, "Chile hidden");
@@ -32,7 +25,7 @@ namespace Telnevex.Tests
         [Fact]
         public async Task ANewerVersionSendsEveryCountryToTheStore()
         {
-            await using var phone = await Phone.Start(store => Config(store, 9, "9.0.0"));
+            await using var phone = await Phone.Start(store => Phone.Config(store, 9, "9.0.0"));
             var opened = CrossLatestVersion.Current.StoreOpenings;
             phone.Platform.Answers.Enqueue(false);
             var page = await phone.Screen<CountryPage>();
