@@ -203,14 +203,19 @@ namespace Telnevex.StandIn
 
         public static string Render(Page page)
         {
-            var names = page.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly)
+            var sb = new StringBuilder("[screen] " + page.GetType().Name + "\n");
+            Render(page, Names(page), sb);
+            return sb.ToString();
+        }
+
+        /// <summary>The page's named views: the fields that hold them.</summary>
+        static Dictionary<Element, string> Names(Page page)
+        {
+            return page.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly)
                 .Where(f => typeof(Element).IsAssignableFrom(f.FieldType))
                 .Select(f => (f.Name, element: f.GetValue(page) as Element))
                 .Where(f => f.element != null)
                 .GroupBy(f => f.element).ToDictionary(g => g.Key, g => g.First().Name);
-            var sb = new StringBuilder("[screen] " + page.GetType().Name + "\n");
-            Render(page, names, sb);
-            return sb.ToString();
         }
 
         static void Render(Element element, Dictionary<Element, string> names, StringBuilder sb)
@@ -239,9 +244,7 @@ namespace Telnevex.StandIn
             var page = element.Parent;
             while (page != null && !(page is Page))
                 page = page.Parent;
-            var field = page?.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly)
-                .FirstOrDefault(f => f.GetValue(page) == element);
-            return field?.Name ?? element.GetType().Name;
+            return page != null && Names((Page)page).TryGetValue(element, out var name) ? name : element.GetType().Name;
         }
 
         void Alert(AlertArguments a)

@@ -18,13 +18,6 @@ namespace Rg.Plugins.Popup.Pages
             return true;
         }
 
-        /// <summary>What the platform calls when the background around the popup is tapped.</summary>
-        public async Task SendBackgroundClick()
-        {
-            if (OnBackgroundClicked())
-                await PopupNavigation.Instance.RemovePageAsync(this);
-        }
-
         protected override bool OnBackButtonPressed()
         {
             PopupNavigation.Instance.RemovePageAsync(this);
