@@ -98,9 +98,26 @@ namespace Telnevex
                     return;
                 }
 
-                await Util.DataSync();
+                // An empty stored country means no sync has finished yet, so only a real change
+                // between two countries clears the data.
+                if (App.Pais != Settings.PaisSettings && Settings.PaisSettings != String.Empty)
+                {
+                    await DisplayAlert("Telnevex", "El cambio de país requiere sincronizar nuevamente todos los datos. Demorará unos segundos, por favor aguarde.", "Aceptar");
+                    App.Database.CleanTables();
+                    App.Database.UpdateItem(new catalogo_sync { id = 0, fecha = new DateTime(2016, 1, 1) });
+                }
+
+                if (!await Util.DataSync())
+                {
+                    UserDialogs.Instance.HideLoading();
+                    await DisplayAlert("Telnevex", "Ocurrió un error durante la sincronización de datos.", "Aceptar");
+                    return;
+                }
+                Settings.PaisSettings = App.Pais;
                 UserDialogs.Instance.HideLoading();
-                App.Instance.SetRootPage(new MenuPage());
+                // The side menu was built before the login; it is built again to show the user.
+                App.menu.Master = new LeftMenuPageMaster();
+                await Navigation.PushAsync(new MenuPage());
             }
             catch (Exception ex)
             {

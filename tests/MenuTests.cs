@@ -102,6 +102,7 @@ namespace Telnevex.Tests
             App.Token = "vencido";
             await phone.Tap(menu, "btnSync");
             await phone.Dialog("Debe iniciar sesión nuevamente.");
+            await phone.Screen<LoginPage>();
             Assert.Equal(sync, App.Database.GetUltimaSync());
         }
 
@@ -159,7 +160,7 @@ namespace Telnevex.Tests
                 await phone.Tap(master, opcion);
                 await phone.Until(() => page.IsInstanceOfType(phone.Platform.Screen) && !App.menu.IsPresented, opcion);
             }
-            Assert.Equal(4, (await DetailStack(phone)).Count);
+            Assert.Equal(5, (await DetailStack(phone)).Count);
 
             await phone.On(() => App.menu.IsPresented = true);
             await phone.Tap(master, "btnBuscar");
@@ -170,7 +171,7 @@ namespace Telnevex.Tests
             await phone.Type(master, "txtBusqueda", "GASEOSA");
             await phone.Tap(master, "btnBuscar");
             var found = await phone.Screen<MainPageCatalogo>();
-            Assert.Equal(5, (await DetailStack(phone)).Count);
+            Assert.Equal(6, (await DetailStack(phone)).Count);
             Assert.Contains("Gaseosa Cola 2L", await phone.On(() => Platform.Render(found)));
             Assert.DoesNotContain("Jugo de Naranja 1L", await phone.On(() => Platform.Render(found)));
 

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Forms;
@@ -43,9 +46,17 @@ namespace Telnevex.Tests
             await phone.Dialog("Usuario o contraseña incorrectos.");
             Assert.IsType<LoginPage>(await phone.On(() => phone.Platform.Screen));
 
+            var ar = phone.Backend.Store.Data["countries"]["ar"];
+            ar["home"][0]["id"] = "roto";
             await phone.Type(login, "txtContraseña", "Ventas.2026!");
             await phone.Tap(login, "btnIngresar");
-            await phone.Screen<MenuPage>();
+            await phone.Dialog("Ocurrió un error durante la sincronización de datos.");
+            Assert.IsType<LoginPage>(await phone.On(() => phone.Platform.Screen));
+            Assert.Equal("", Settings.PaisSettings);
+
+            ar["home"][0]["id"] = 1;
+            await phone.Tap(login, "btnIngresar");
+            var menu = await phone.Screen<MenuPage>();
             Assert.Equal("vendedor", App.User);
             Assert.Equal(1, App.UserId);
             Assert.False(string.IsNullOrEmpty(App.Token));
@@ -54,6 +65,24 @@ namespace Telnevex.Tests
             Assert.Equal(4, App.Database.GetCatalogoAll().Count);
             var master = await phone.On(() => App.menu.Master);
             Assert.Equal("VENDEDOR", await phone.On(() => master.FindByName<Label>("lblUsuario").Text));
+
+            // Back to the login and to the countries: another country replaces the first one's rows.
+            await phone.Tap(menu, "btnBack");
+            Assert.Same(login, await phone.Screen<LoginPage>());
+            await phone.Tap(login, "btnVolver");
+            login = await phone.LoginPage("uy");
+            await phone.Tap(login, "btnIngresar");
+            await phone.Dialog("El cambio de país requiere sincronizar nuevamente");
+            menu = await phone.Screen<MenuPage>();
+            Assert.Equal("uy", Settings.PaisSettings);
+            Assert.Equal(new[] { "Costa" }, App.Database.GetMarcas(true).Select(m => m.nombre));
+            Assert.Single(App.Database.GetCategorias(true));
+            Assert.Empty(App.Database.GetManualesCat(true));
+            Assert.Empty(App.Database.GetManualesSubcat(true));
+            Assert.Empty(App.Database.GetManualesDetalle(true));
+            var banner = Assert.Single(App.Database.GetHomeList(true));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "files/pim/uy/home/banner1.png")), banner.imagen);
+            Assert.Single((List<galeria>)await phone.On(() => menu.FindByName<CarouselView>("carouselView").ItemsSource));
         }
 
         /// <summary>Logs in as the user that must set its password first.</summary>
