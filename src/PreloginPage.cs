@@ -59,7 +59,13 @@ namespace Telnevex
             btnRegistro.GestureRecognizers.Add(gestureRecognizer3);
 
             var gestureRecognizer4 = new TapGestureRecognizer();
-            gestureRecognizer4.Tapped += async (s, e) => { await Navigation.PopAsync(); };
+            gestureRecognizer4.Tapped += async (s, e) => {
+                // Pushed it goes back; as the root it goes back to the choice of country.
+                if (Navigation.NavigationStack.Count > 1)
+                    await Navigation.PopAsync();
+                else
+                    App.Instance.SetRootPage(new CountryPage());
+            };
             btnVolver.GestureRecognizers.Add(gestureRecognizer4);
 
             // The logo is square, sized to the screen width divided by 2.3. For example, 360 wide
@@ -274,7 +280,7 @@ namespace Telnevex
                             var recordsToUpdate = new List<productos>();
                             var recordsToAdd = new List<productos>();
 
-                            List<productos> catalogo = App.Database.GetCatalogo();
+                            List<productos> catalogo = App.Database.GetCatalogoAll();
 
                             // Local products whose id no longer comes from the server are deleted.
                             // This runs over the whole server list, not just the changed records.

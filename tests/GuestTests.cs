@@ -32,20 +32,25 @@ namespace Telnevex.Tests
         [Fact]
         public async Task TheNextGuestSyncAndACountryChangeSyncAgain()
         {
-            await using var phone = await Phone.Start(platform: "iOS");
+            await using var phone = await Phone.Start(store => store.Data["countries"]["ar"]["productos"][1]["record_status"] = "I", "iOS");
             var prelogin = await phone.Country<PreloginPage>("ar");
             await phone.Tap(prelogin, "btnInvitado");
             var menu = await phone.Screen<MenuPage>();
 
             // Half a day later the guest entry syncs again.
             App.Database.UpdateItem(new catalogo_sync { id = 0, fecha = DateTime.Now.AddDays(-1) });
-            phone.Backend.Store.Data["countries"]["ar"]["marcas"][0]["nombre"] = "Aurora Nueva";
+            var ar = phone.Backend.Store.Data["countries"]["ar"];
+            ar["marcas"][0]["nombre"] = "Aurora Nueva";
+            // The inactive product is back on sale.
+            ar["productos"][1]["record_status"] = "A";
+            ar["productos"][1]["record_update"] = DateTime.UtcNow;
             await phone.Tap(menu, "btnBack");
             await phone.Screen<PreloginPage>();
             await phone.Tap(prelogin, "btnInvitado");
             menu = await phone.Screen<MenuPage>();
             Assert.DoesNotContain(phone.Platform.Dialogs, d => d.Contains("error"));
             Assert.Equal("Aurora Nueva", App.Database.GetMarca(10).nombre);
+            Assert.Equal("A", App.Database.GetCatalogoAll().Single(p => p.id == 2).record_status);
             Assert.Equal((1, 2, 5), (App.Database.GetManualesCat(true).Count, App.Database.GetManualesSubcat(true).Count, App.Database.GetImagenesManual().Count));
 
             // Another country clears the tables and syncs it.
@@ -118,6 +123,8 @@ namespace Telnevex.Tests
 
             await phone.Tap(login, "btnVolver");
             await phone.Screen<PreloginPage>();
+            await phone.Tap(prelogin, "btnVolver");
+            await phone.Screen<CountryPage>();
         }
     }
 }
