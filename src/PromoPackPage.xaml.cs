@@ -68,12 +68,16 @@ namespace Telnevex
                                                                                           (x.nombre != null && x.nombre.ToLower().Contains(result.Text.ToLower())) || 
                                                                                           (x.fert != null && x.fert.ToLower().Contains(result.Text.ToLower())) || 
                                                                                           (x.descripcion != null && x.descripcion.ToLower().Contains(result.Text.ToLower()))).ToList();
-                        // Only the empty case shows a message; a non-empty result list is built
-                        // here and not displayed.
+                        // The empty case shows a message; a non-empty result list opens in the
+                        // catalogue.
                         if (resultado.Count == 0)
                         {
                             UserDialogs.Instance.HideLoading();
                             await DisplayAlert("Telnevex", "La búsqueda no arrojó ningún resultado.", "Cerrar");
+                        }
+                        else
+                        {
+                            MessagingCenter.Send<CustomPage>(new MainPageCatalogo(resultado), "refresh");
                         }
                         
                         UserDialogs.Instance.HideLoading();

@@ -114,6 +114,13 @@ namespace Telnevex.Tests
             phone.Platform.Answers.Enqueue("cerveza");
             await phone.Tap(page, "btnSearch");
             await phone.Dialog("La búsqueda no arrojó ningún resultado.");
+
+            phone.Platform.Answers.Enqueue("papas");
+            await phone.Tap(page, "btnSearch");
+            var found = await phone.Screen<MainPageCatalogo>();
+            var catalogo = await phone.Shows(found);
+            Assert.Contains("Papas Fritas Clásicas 150g", catalogo);
+            Assert.DoesNotContain("Agua Mineral 1,5L", catalogo);
         }
 
         [Fact]
