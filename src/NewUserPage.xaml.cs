@@ -73,7 +73,7 @@ namespace Telnevex
                 UserDialogs.Instance.ShowLoading("Cargando...");
 
                 pais_origen_other = txtPais.Text ?? string.Empty;
-                string uri = "user/signup-request-app?user_name=" + txtNombre.Text.Trim() + "&user_country=" + App.Pais + "&user_country_origin=" + pais_origen + "&user_country_origin_other=" + pais_origen_other + "&user_email=" + txtMail.Text.Trim();
+                string uri = "user/signup-request-app?user_name=" + Uri.EscapeDataString(txtNombre.Text.Trim()) + "&user_country=" + App.Pais + "&user_country_origin=" + pais_origen + "&user_country_origin_other=" + Uri.EscapeDataString(pais_origen_other) + "&user_email=" + Uri.EscapeDataString(txtMail.Text.Trim());
 
                 string rest = await RestService.CallRest_(uri, String.Empty, string.Empty, string.Empty, "POST");
                 var signup = JsonConvert.DeserializeObject<List<signup>>(rest)[0];

@@ -145,14 +145,14 @@ namespace Telnevex.Tests
             await phone.Until(() => paises.ItemsSource != null, "the countries");
             Assert.Equal(new[] { "Argentina", "Chile", "Uruguay", "Otro" }, await phone.On(() => paises.Items.ToArray()));
 
-            await phone.Type(page, "txtMail", "ana@correo.test");
+            await phone.Type(page, "txtMail", "luis+trade@ventas.test");
             await phone.Tap(page, "btnEnviar");
             await phone.Dialog("Debe ingresar un nombre.");
-            await phone.Type(page, "txtNombre", "Ana Pérez");
+            await phone.Type(page, "txtNombre", "Pérez & Cía");
             await phone.Type(page, "txtMail", "ana@correo");
             await phone.Tap(page, "btnEnviar");
             await phone.Dialog("El correo electrónico ingresado no es válido.");
-            await phone.Type(page, "txtMail", "ana@correo.test");
+            await phone.Type(page, "txtMail", "luis+trade@ventas.test");
             await phone.Tap(page, "btnEnviar");
             await phone.Dialog("Debe seleccionar el país de origen.");
 
@@ -165,7 +165,7 @@ namespace Telnevex.Tests
             await phone.Dialog("Su consulta ha sido registrada");
             await phone.Screen<LoginPage>();
             var stored = phone.Backend.Store.Data["signups"][0];
-            Assert.Equal(("Ana Pérez", "cl", "", "Perú", "ana@correo.test"), ((string)stored["user_name"], (string)stored["user_country"], (string)stored["user_country_origin"], (string)stored["user_country_origin_other"], (string)stored["user_email"]));
+            Assert.Equal(("Pérez & Cía", "cl", "", "Perú", "luis+trade@ventas.test"), ((string)stored["user_name"], (string)stored["user_country"], (string)stored["user_country_origin"], (string)stored["user_country_origin_other"], (string)stored["user_email"]));
 
             login = await phone.Screen<LoginPage>();
             await phone.Tap(login, "btnSolicitar");
@@ -173,7 +173,7 @@ namespace Telnevex.Tests
             paises = page.FindByName<CustomPicker>("cboPais");
             await phone.Until(() => paises.ItemsSource != null, "the countries");
             await phone.Type(page, "txtNombre", "Ana");
-            await phone.Type(page, "txtMail", "ana@correo.test");
+            await phone.Type(page, "txtMail", "luis+trade@ventas.test");
             await phone.On(() => paises.SelectedIndex = 0);
             await phone.Tap(page, "btnEnviar");
             await phone.Dialog("Ya existe una solicitud");
