@@ -123,8 +123,11 @@ namespace Telnevex.Tests
 
             await phone.Tap(login, "btnVolver");
             await phone.Screen<PreloginPage>();
+            // The country page reads the config again: the test waits for it.
+            App.UrlRoot = "";
             await phone.Tap(prelogin, "btnVolver");
             await phone.Screen<CountryPage>();
+            await phone.Started();
         }
     }
 }
