@@ -140,9 +140,8 @@ namespace Telnevex {
 			// an update.
 			if (latestVersion == "0.0.0")
 				latestVersion = "9.9.9";
-			// This is an ordinal string comparison, not a numeric one: "10.0.0" compares below
-			// "9.0.0", so multi-digit parts can flip the result.
-			if (latestVersion.CompareTo(appVersion) > 0) {
+			// The versions are compared part by part as numbers, so "1.10.0" is newer than "1.9.0".
+			if (new Version(latestVersion).CompareTo(new Version(appVersion)) > 0) {
 				update = true;
 				var answer2 = await DisplayAlert ("Telnevex", "Hay una nueva version de la app disponible y para continuar utilizandola debera actualizar. Desea actualizar ahora?", "Si", "No");
 

@@ -45,8 +45,7 @@ namespace Telnevex
 				rowInferior.Height = 0;
 			else {
 				rowInferior.Height = 0;
-				// Convert.ToInt16 throws OverflowException when UserId is outside -32768..32767.
-				App.UserPermisos = App.Database.GetPermisos(Convert.ToInt16(App.UserId));
+				App.UserPermisos = App.Database.GetPermisos(App.UserId);
 				if (App.UserPermisos == "99") {
 					rowInferior.Height = new GridLength(0.08, GridUnitType.Star);
 					gridInferior.IsVisible = true;

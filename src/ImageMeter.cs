@@ -25,7 +25,7 @@ namespace Telnevex
                 InJustDecodeBounds = true
             };
 
-            var bitmap = BitmapFactory.DecodeByteArray(imageBytes, 0, imageBytes.Length - 1, options);
+            var bitmap = BitmapFactory.DecodeByteArray(imageBytes, 0, imageBytes.Length, options);
 
             int imageHeight = options.OutHeight;
             int imageWidth = options.OutWidth;

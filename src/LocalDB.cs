@@ -486,7 +486,7 @@ namespace Telnevex
         {
             lock (locker)
             {
-                return database.Table<login>().Where(x => x.usuario.ToLower() == user.ToLower() && x.clave.ToLower() == pass.ToLower()).FirstOrDefault();
+                return database.Table<login>().Where(x => x.usuario.ToLower() == user.ToLower() && x.clave == pass).FirstOrDefault();
             }
         }
         
@@ -651,7 +651,7 @@ namespace Telnevex
                 }
                 else
                 {
-                    return database.Table<login>().FirstOrDefault(x => x.id == id).rol;
+                    return database.Table<login>().FirstOrDefault(x => x.id == id)?.rol ?? string.Empty;
                 }
             }
         }
@@ -659,7 +659,7 @@ namespace Telnevex
         {
             lock (locker)
             {
-                var found = database.Table<login>().FirstOrDefault(x => x.usuario.ToLower() == user.ToLower() && x.clave.ToLower() == pass.ToLower());
+                var found = database.Table<login>().FirstOrDefault(x => x.usuario.ToLower() == user.ToLower() && x.clave == pass);
                 if (found != null)
                 {
                     return found.id;

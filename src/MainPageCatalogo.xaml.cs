@@ -26,12 +26,11 @@ namespace Telnevex
         {
             InitializeComponent();
             DependencyService.Get<IAnalyticsService>().LogEvent("event_" + App.Pais.ToUpper(), App.Pais.ToUpper(), "Pantalla de Catálogos");
-            // && binds tighter than ||, so any model containing "14" takes this branch even if it
-            // has no "iphone" in it. The smaller header icons and the 30-point top padding apply
-            // only to models that match.
+            // The smaller header icons and the 30-point top padding apply only to iPhone models
+            // 10 to 14.
             if (DeviceInfo.Model.ToLower().Contains("iphone")
-                && (DeviceInfo.Model.ToLower().Contains("10") || DeviceInfo.Model.ToLower().Contains("11") || DeviceInfo.Model.ToLower().Contains("12") || DeviceInfo.Model.ToLower().Contains("13"))
-                || DeviceInfo.Model.ToLower().Contains("14"))
+                && (DeviceInfo.Model.ToLower().Contains("10") || DeviceInfo.Model.ToLower().Contains("11") || DeviceInfo.Model.ToLower().Contains("12") || DeviceInfo.Model.ToLower().Contains("13")
+                || DeviceInfo.Model.ToLower().Contains("14")))
             {
                 imgAtras.HeightRequest = 25;
                 imgAtras.WidthRequest = 25;
@@ -117,6 +116,7 @@ namespace Telnevex
                     {
                         UserDialogs.Instance.HideLoading();
                         Console.WriteLine(ex.Message);
+                        await DisplayAlert("Telnevex", "Ocurrió un error al realizar la búsqueda.", "Cerrar");
                     }
                 }
             };
@@ -133,8 +133,8 @@ namespace Telnevex
             InitializeComponent();
             DependencyService.Get<IAnalyticsService>().LogEvent("event_" + App.Pais.ToUpper(), App.Pais.ToUpper(), "Pantalla de Catálogos");
             if (DeviceInfo.Model.ToLower().Contains("iphone")
-                && (DeviceInfo.Model.ToLower().Contains("10") || DeviceInfo.Model.ToLower().Contains("11") || DeviceInfo.Model.ToLower().Contains("12") || DeviceInfo.Model.ToLower().Contains("13"))
-                || DeviceInfo.Model.ToLower().Contains("14"))
+                && (DeviceInfo.Model.ToLower().Contains("10") || DeviceInfo.Model.ToLower().Contains("11") || DeviceInfo.Model.ToLower().Contains("12") || DeviceInfo.Model.ToLower().Contains("13")
+                || DeviceInfo.Model.ToLower().Contains("14")))
             {
                 imgAtras.HeightRequest = 25;
                 imgAtras.WidthRequest = 25;
@@ -207,6 +207,7 @@ namespace Telnevex
                     {
                         UserDialogs.Instance.HideLoading();
                         Console.WriteLine(ex.Message);
+                        await DisplayAlert("Telnevex", "Ocurrió un error al realizar la búsqueda.", "Cerrar");
                     }
                 }
             };
@@ -280,6 +281,7 @@ namespace Telnevex
                     catch (Exception ex)
                     {
                         Console.WriteLine(ex.Message);
+                        await DisplayAlert("Telnevex", "Ocurrió un error al realizar la búsqueda.", "Cerrar");
                     }
                 }
             };
@@ -360,8 +362,8 @@ namespace Telnevex
         /// <summary>
         /// With prod_search null, this lists the products of the selected category, brand and
         /// subcategory and adds a header with their names. With a list given, that list is shown
-        /// and no header is drawn. The list must not be empty, because the names are taken from
-        /// productos[0].
+        /// and no header is drawn, except for the infaltable list. The list must not be empty,
+        /// because the names are taken from productos[0].
         /// </summary>
         void ShowProductos(List<productos> prod_search = null, bool infaltable = false)
         {
@@ -384,7 +386,7 @@ namespace Telnevex
             // For the infaltable pseudo-brand, the fixed title replaces the subcategory name.
             var nombre_subcategoria = (infaltable) ? "INFALTABLES" : App.Database.GetSubcategorias().FirstOrDefault(s => s.id == productos[0].subcategoria).nombre;
 
-            if (prod_search == null)
+            if (prod_search == null || infaltable)
             {
                 stackHeader.Children.Add(new StackLayout()
                 {
@@ -552,13 +554,15 @@ namespace Telnevex
 
                 var tap = new TapGestureRecognizer();
                 // The lambda captures this marca and prod_infaltables. Tapping -1 shows the
-                // infaltable list with the fixed title. Any other brand redraws the grid with that
-                // brand expanded, or goes straight to products if it has one subcategory.
+                // infaltable list with the fixed title, one level below the brands. Any other
+                // brand redraws the grid with that brand expanded, or goes straight to products if
+                // it has one subcategory.
                 tap.Tapped += (s, e) =>
                 {
                     id_marca = marca.id;
                     if(id_marca == -1)
                     {
+                        nivel = 2;
                         ShowProductos(prod_infaltables, true);
                     }
                     else
@@ -1609,39 +1613,36 @@ namespace Telnevex
         }
 
         /// <summary>
-        /// This shows the image at item.id_imagen and redraws the bullets. On Android it also
-        /// attaches a new full-image tap handler. An entry with null image bytes leaves the current
-        /// picture shown but still moves the bullets.
+        /// This shows the image at item.id_imagen, attaches a new full-image tap handler and
+        /// redraws the bullets. An entry with null image bytes leaves the current picture shown
+        /// but still moves the bullets.
         /// </summary>
         private void OnMoveNext(List<producto_imagen> images, productos item, Image imgprod, StackLayout bulletsLayout)
         {
             if (images[item.id_imagen].imagen != null)
             {
                 imgprod.Source = (images[item.id_imagen].imagen != null) ? ImageSource.FromStream(() => new System.IO.MemoryStream(images[item.id_imagen].imagen)) : Util.GetIcono(3);
-
-                if ("Android" == Device.RuntimePlatform)
-                {
-                    imgprod.GestureRecognizers.Clear();
-                    //ver imagen
-                    var tapImage = new TapGestureRecognizer();
-                    tapImage.Tapped += (s, e) =>
-                    {
-                        if (Plugin.Connectivity.CrossConnectivity.Current.IsConnected)
-                        {
-                            if (!PopupPage.isOpen)
-                            {
-                                Navigation.PushPopupAsync(new PopupPage(item, images[item.id_imagen].ean, RestURL.rootURI + images[item.id_imagen].img_media), true);
-                            }
-                        }
-                        else
-                        {
-                            DisplayAlert("Telnevex", "Necesita conexión para esta acción.", "Aceptar");
-                        }
-                    };
-                    imgprod.GestureRecognizers.Add(tapImage);
-                }
-
             }
+
+            // The arrows removed the image's tap handler; a new one is added on every platform.
+            imgprod.GestureRecognizers.Clear();
+            //ver imagen
+            var tapImage = new TapGestureRecognizer();
+            tapImage.Tapped += (s, e) =>
+            {
+                if (Plugin.Connectivity.CrossConnectivity.Current.IsConnected)
+                {
+                    if (!PopupPage.isOpen)
+                    {
+                        Navigation.PushPopupAsync(new PopupPage(item, images[item.id_imagen].ean, RestURL.rootURI + images[item.id_imagen].img_media), true);
+                    }
+                }
+                else
+                {
+                    DisplayAlert("Telnevex", "Necesita conexión para esta acción.", "Aceptar");
+                }
+            };
+            imgprod.GestureRecognizers.Add(tapImage);
             DrawBullets(bulletsLayout, images.Count, item.id_imagen);
         }
 

@@ -38,9 +38,8 @@ namespace Telnevex
             string countryName = App.Pais.ToUpper() == "AR" ? "Argentina" : App.Pais.ToUpper() == "UY" ? "Uruguay" : "Chile";
             DependencyService.Get<IAnalyticsService>().LogEvent("event_" + App.Pais.ToUpper(), App.Pais.ToUpper(), "Pantalla de Futuros Lanzamientos");
 
-            // Operator precedence groups this as (iphone && (10..13)) || "14". Any model
-            // containing "14" gets the compact header, whether or not it is an iPhone.
-            if(Xamarin.Essentials.DeviceInfo.Model.ToLower().Contains("iphone") && (Xamarin.Essentials.DeviceInfo.Model.ToLower().Contains("10") || Xamarin.Essentials.DeviceInfo.Model.ToLower().Contains("11") || Xamarin.Essentials.DeviceInfo.Model.ToLower().Contains("12") || Xamarin.Essentials.DeviceInfo.Model.ToLower().Contains("13")) || Xamarin.Essentials.DeviceInfo.Model.ToLower().Contains("14"))
+            // iPhone models 10 to 14 get the compact header.
+            if(Xamarin.Essentials.DeviceInfo.Model.ToLower().Contains("iphone") && (Xamarin.Essentials.DeviceInfo.Model.ToLower().Contains("10") || Xamarin.Essentials.DeviceInfo.Model.ToLower().Contains("11") || Xamarin.Essentials.DeviceInfo.Model.ToLower().Contains("12") || Xamarin.Essentials.DeviceInfo.Model.ToLower().Contains("13") || Xamarin.Essentials.DeviceInfo.Model.ToLower().Contains("14")))
             {
                 imgAtras.HeightRequest = 25;
                 imgAtras.WidthRequest = 25;
@@ -136,6 +135,7 @@ namespace Telnevex
                     {
                         UserDialogs.Instance.HideLoading();
                         Console.WriteLine(ex.Message);
+                        await DisplayAlert("Telnevex", "Ocurrió un error al realizar la búsqueda.", "Cerrar");
                     }
                 }
             };
@@ -168,7 +168,7 @@ namespace Telnevex
             string countryName = App.Pais.ToUpper() == "AR" ? "Argentina" : App.Pais.ToUpper() == "UY" ? "Uruguay" : "Chile";
             DependencyService.Get<IAnalyticsService>().LogEvent("event_" + App.Pais.ToUpper(), App.Pais.ToUpper(), "Pantalla de Futuros Lanzamientos");
 
-            if (Xamarin.Essentials.DeviceInfo.Model.ToLower().Contains("iphone") && (Xamarin.Essentials.DeviceInfo.Model.ToLower().Contains("10") || Xamarin.Essentials.DeviceInfo.Model.ToLower().Contains("11") || Xamarin.Essentials.DeviceInfo.Model.ToLower().Contains("12") || Xamarin.Essentials.DeviceInfo.Model.ToLower().Contains("13")) || Xamarin.Essentials.DeviceInfo.Model.ToLower().Contains("14"))
+            if (Xamarin.Essentials.DeviceInfo.Model.ToLower().Contains("iphone") && (Xamarin.Essentials.DeviceInfo.Model.ToLower().Contains("10") || Xamarin.Essentials.DeviceInfo.Model.ToLower().Contains("11") || Xamarin.Essentials.DeviceInfo.Model.ToLower().Contains("12") || Xamarin.Essentials.DeviceInfo.Model.ToLower().Contains("13") || Xamarin.Essentials.DeviceInfo.Model.ToLower().Contains("14")))
             {
                 imgAtras.HeightRequest = 25;
                 imgAtras.WidthRequest = 25;
@@ -245,6 +245,7 @@ namespace Telnevex
                     {
                         UserDialogs.Instance.HideLoading();
                         Console.WriteLine(ex.Message);
+                        await DisplayAlert("Telnevex", "Ocurrió un error al realizar la búsqueda.", "Cerrar");
                     }
                 }
             };
@@ -327,6 +328,7 @@ namespace Telnevex
                     catch (Exception ex)
                     {
                         Console.WriteLine(ex.Message);
+                        await DisplayAlert("Telnevex", "Ocurrió un error al realizar la búsqueda.", "Cerrar");
                     }
                 }
             };
@@ -1692,14 +1694,14 @@ namespace Telnevex
                         var status = Util.UrlIsValid(RestURL.argumentosURI + item.ean + ".pdf");
                         if (status == 1)
                         {
-                            // When a popup is already open, the button is not re-enabled on this
-                            // path.
+                            // When a popup is already open, no second one is pushed.
                             if (!PopupPage.isOpen)
                             {
                                 await Navigation.PushPopupAsync(new PopupPage("https://docs.google.com/gview?embedded=true&url=" + RestURL.argumentosURI + item.ean + ".pdf"), true);
                                 argumentos.IsEnabled = true;
                                 return;
                             }
+                            argumentos.IsEnabled = true;
                         }
                         else if (status == 0)
                         {
@@ -1905,28 +1907,26 @@ namespace Telnevex
             if (images[item.id_imagen].imagen != null)
             {
                 imgprod.Source = images[item.id_imagen].imagen != null ? ImageSource.FromStream(() => new MemoryStream(images[item.id_imagen].imagen)) : Util.GetIcono(3);
-
-                // On Android the tap recognizer is replaced so exactly one zoom handler stays
-                // attached. This handler skips the URL check done by the first one.
-                if (Device.RuntimePlatform == "Android")
-                {
-                    imgprod.GestureRecognizers.Clear();
-                    var gestImage = new TapGestureRecognizer();
-                    gestImage.Tapped += (s, e) =>
-                    {
-                        if (CrossConnectivity.Current.IsConnected) {
-                            if (!PopupPage.isOpen)
-                            {
-
-                                Navigation.PushPopupAsync(new PopupPage(item, images[item.id_imagen].ean, RestURL.rootURI + images[item.id_imagen].img_media), true);
-                            }
-                        } else {
-                            DisplayAlert("Telnevex", "Necesita conexión para esta acción.", "Aceptar");
-                        }
-                    };
-                    imgprod.GestureRecognizers.Add(gestImage);
-                }
             }
+
+            // On every platform the tap recognizer, which the arrows removed, is replaced so
+            // exactly one zoom handler stays attached. This handler skips the URL check done by
+            // the first one.
+            imgprod.GestureRecognizers.Clear();
+            var gestImage = new TapGestureRecognizer();
+            gestImage.Tapped += (s, e) =>
+            {
+                if (CrossConnectivity.Current.IsConnected) {
+                    if (!PopupPage.isOpen)
+                    {
+
+                        Navigation.PushPopupAsync(new PopupPage(item, images[item.id_imagen].ean, RestURL.rootURI + images[item.id_imagen].img_media), true);
+                    }
+                } else {
+                    DisplayAlert("Telnevex", "Necesita conexión para esta acción.", "Aceptar");
+                }
+            };
+            imgprod.GestureRecognizers.Add(gestImage);
             DrawBullets(bulletsLayout, images.Count, item.id_imagen);
         }
         /// <summary>

@@ -106,7 +106,11 @@ namespace Telnevex
                             await DisplayAlert("Telnevex", "La búsqueda no arrojó ningún resultado.", "Cerrar");
                         }
                         else
+                        {
+                            // The results are one level down, so back returns to the grid.
+                            nivel = 1;
                             ShowProductos(source, false);
+                        }
                         UserDialogs.Instance.HideLoading();
                     }
                     catch (Exception ex)
@@ -474,9 +478,8 @@ namespace Telnevex
                     // to index 0. With 3 images the sequence is 0, 1, 2, 0.
                     if (images.Count > 1 && images.Count - 1 > item.id_imagen)
                     {
-                        // The tap handler on the image is removed before the index changes.
-                        // OnMoveNext adds a new one on Android only, so on other platforms the
-                        // moved image has no tap handler until the item is redrawn.
+                        // The tap handler on the image is removed before the index changes;
+                        // OnMoveNext adds a new one.
                         imagen.GestureRecognizers.Clear();
                         // The current image index is kept on the exhibidor instance, so it
                         // persists while that list stays on screen.
@@ -846,40 +849,36 @@ namespace Telnevex
         /// </summary>
         void OnMoveNext(List<producto_imagen_exhib> images, exhibidor item, Image imgprod, StackLayout bulletsLayout)
         {
-            // An image row without bytes leaves the previous picture and its tap handler in place;
-            // only the dots move.
+            // An image row without bytes leaves the previous picture in place; only the dots move.
             if (images[item.id_imagen].imagen != null)
             {
                 imgprod.Source = images[item.id_imagen].imagen != null ? ImageSource.FromStream(() => new System.IO.MemoryStream(images[item.id_imagen].imagen)) : Util.GetIcono(3);
-                // On Android the tap handler is rebuilt so the popup reads the current index and
-                // the medium-size URL. The handler reads item.id_imagen when tapped, not when
-                // created.
-                if (Device.Android == Device.RuntimePlatform)
-                {
-                    imgprod.GestureRecognizers.Clear();
-                    var TapImage2 = new TapGestureRecognizer();
-                    TapImage2.Tapped += (s, e) =>
-                    {
-                        if (CrossConnectivity.Current.IsConnected)
-                        {
-                            if (Util.UrlIsValid(RestURL.rootURI + images[item.id_imagen].img_media) == 1)
-                            {
-                                if (!PopupPage.isOpen)
-                                    Navigation.PushPopupAsync(new PopupPage(item, images[item.id_imagen].ean, RestURL.rootURI + images[item.id_imagen].img_media), true);
-                            }
-                            else
-                            {
-                                DisplayAlert("Telnevex", "Imagen no disponible.", "Aceptar");
-                            }
-                        }
-                        else
-                        {
-                            DisplayAlert("Telnevex", "Necesita conexión para esta acción.", "Aceptar");
-                        }
-                    };
-                    imgprod.GestureRecognizers.Add(TapImage2);
-                }
             }
+            // On every platform the tap handler, which the arrows removed, is rebuilt so the popup
+            // reads the current index and the medium-size URL. The handler reads item.id_imagen
+            // when tapped, not when created.
+            imgprod.GestureRecognizers.Clear();
+            var TapImage2 = new TapGestureRecognizer();
+            TapImage2.Tapped += (s, e) =>
+            {
+                if (CrossConnectivity.Current.IsConnected)
+                {
+                    if (Util.UrlIsValid(RestURL.rootURI + images[item.id_imagen].img_media) == 1)
+                    {
+                        if (!PopupPage.isOpen)
+                            Navigation.PushPopupAsync(new PopupPage(item, images[item.id_imagen].ean, RestURL.rootURI + images[item.id_imagen].img_media), true);
+                    }
+                    else
+                    {
+                        DisplayAlert("Telnevex", "Imagen no disponible.", "Aceptar");
+                    }
+                }
+                else
+                {
+                    DisplayAlert("Telnevex", "Necesita conexión para esta acción.", "Aceptar");
+                }
+            };
+            imgprod.GestureRecognizers.Add(TapImage2);
             DrawBullets(bulletsLayout, images.Count, item.id_imagen);
         }
 

@@ -143,7 +143,7 @@ namespace Telnevex
                 stackHeader.IsVisible = false;
 
                 stackMenu.BackgroundColor = Color.FromHex("#f6f6f6");
-                gridHeader.BackgroundColor = Color.FromHex("#3a68af");
+                gridHeader.BackgroundColor = Color.FromHex(App.Database.GetManualesCat(false).FirstOrDefault(c => c.id == id_categoria)?.color ?? "#3a68af");
 
                 // Only subcategories of the current id_categoria are listed, in orden order. An
                 // empty result leaves the menu blank.

@@ -17,9 +17,14 @@ namespace Telnevex
         public LeftMenuPage()
         {
             InitializeComponent();
-            
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
             // Any CustomPage sent with "refresh" is pushed onto the current detail stack and
-            // becomes App.currentPage; the drawer then closes.
+            // becomes App.currentPage; the drawer then closes. Subscribed on each appearing, as
+            // the subscription ends when the menu disappears.
             MessagingCenter.Subscribe<CustomPage>(this, "refresh",
                 async (page) =>
                 {

@@ -109,7 +109,7 @@ namespace Telnevex
                 if (CrossConnectivity.Current.IsConnected)
                 {
                     string message = "Se actualizará la información de la APP con las últimas novedades." + Environment.NewLine + Environment.NewLine;
-                    message += "Última actualización: " + App.Database.GetUltimaSync().ToString("dd/MM/yyyy hh:mm:ss") + Environment.NewLine + Environment.NewLine;
+                    message += "Última actualización: " + App.Database.GetUltimaSync().ToString("dd/MM/yyyy HH:mm:ss") + Environment.NewLine + Environment.NewLine;
                     message += "Tenga en cuenta que este proceso puede demorar unos segundos.";
 
                     var response = await DisplayAlert("Telnevex", message, "Continuar", "Cancelar");

@@ -75,8 +75,19 @@ namespace Telnevex
                 pais_origen_other = txtPais.Text ?? string.Empty;
                 string uri = "user/signup-request-app?user_name=" + Uri.EscapeDataString(txtNombre.Text.Trim()) + "&user_country=" + App.Pais + "&user_country_origin=" + pais_origen + "&user_country_origin_other=" + Uri.EscapeDataString(pais_origen_other) + "&user_email=" + Uri.EscapeDataString(txtMail.Text.Trim());
 
-                string rest = await RestService.CallRest_(uri, String.Empty, string.Empty, string.Empty, "POST");
-                var signup = JsonConvert.DeserializeObject<List<signup>>(rest)[0];
+                signup signup;
+                try
+                {
+                    string rest = await RestService.CallRest_(uri, String.Empty, string.Empty, string.Empty, "POST");
+                    signup = JsonConvert.DeserializeObject<List<signup>>(rest)[0];
+                }
+                catch (Exception ex)
+                {
+                    UserDialogs.Instance.HideLoading();
+                    Console.WriteLine(ex.Message);
+                    await DisplayAlert("Telnevex", "Ocurrió un error al enviar la solicitud.", "Aceptar");
+                    return;
+                }
 
                 UserDialogs.Instance.HideLoading();
 
@@ -146,6 +157,7 @@ namespace Telnevex
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                await DisplayAlert("Telnevex", "Ocurrió un error al obtener los países.", "Aceptar");
                 return false;
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using Telnevex.Interfaces;
 using Rg.Plugins.Popup.Pages;
 using Rg.Plugins.Popup.Services;
@@ -355,65 +356,69 @@ namespace Telnevex
                 VerticalOptions = LayoutOptions.FillAndExpand,
             };
 
-            try
-            { 
-                if (url == "")
-                    url = RestURL.productosZoomURI + "" + ean + ".jpg";
-
-                // Blocking download on the constructor's thread; the second argument is passed
-                // through to Util.DownloadImage unchanged.
-                byte[] imageRawData = Util.DownloadImage(url, 5);
-
-                // On null the method returns before anything is added to layoutMain, leaving only
-                // the close area and the alert.
-                if(imageRawData == null)
-                {
-                    DisplayAlert("Telnevex", "Imagen no disponible.", "Aceptar");
-
-                    return;
-                }
-
-                // The stream factory creates a new MemoryStream on each call, so the image source
-                // can be reloaded from the same byte array.
-                var image = new Image()
-                {
-                    Source = imageRawData != null ? ImageSource.FromStream(() => new System.IO.MemoryStream(imageRawData)) : null,
-                    HorizontalOptions = LayoutOptions.FillAndExpand,
-                    VerticalOptions = LayoutOptions.FillAndExpand,
-                    Aspect = Aspect.AspectFit,
-                    WidthRequest = 400,
-                    HeightRequest = 400,
-                };
-
-                // On Android the scroll view is disabled and made input-transparent so pinch and
-                // pan gestures reach the container instead of being taken by scrolling.
-                if (Device.RuntimePlatform == "Android")
-                {
-                    scroll.IsEnabled = false;
-                    scroll.InputTransparent = true;
-                }
-
-                content = new PinchAndPanContainer
-                {
-                    VerticalOptions = LayoutOptions.FillAndExpand,
-                    HorizontalOptions = LayoutOptions.FillAndExpand,
-                    Content = image
-                };
-
-                container.Children.Add(content);
-
-                // Starts at 1.01 rather than 1.0, giving the container a scale slightly above the
-                // initial value from the start.
-                content.UpdateScale(1.01);
-
-                scroll.Content = container;
-
-                this.layoutMain.Children.Add(scroll);
-            }
-            catch (Exception ex)
+            // The image is downloaded off the main thread, which stays free meanwhile; the
+            // popup shows it when it arrives.
+            Device.BeginInvokeOnMainThread(async () =>
             {
-                DisplayAlert("Telnevex", "No se pudo descargar la imagen, por favor verifique su conexión e intente nuevamente.", "Aceptar");
-            }
+                try
+                { 
+                    if (url == "")
+                        url = RestURL.productosZoomURI + "" + ean + ".jpg";
+
+                    // The second argument is passed through to Util.DownloadImage unchanged.
+                    byte[] imageRawData = await Task.Run(() => Util.DownloadImage(url, 5));
+
+                    // On null nothing is added to layoutMain, leaving only the close area and the
+                    // alert.
+                    if(imageRawData == null)
+                    {
+                        DisplayAlert("Telnevex", "Imagen no disponible.", "Aceptar");
+
+                        return;
+                    }
+
+                    // The stream factory creates a new MemoryStream on each call, so the image source
+                    // can be reloaded from the same byte array.
+                    var image = new Image()
+                    {
+                        Source = imageRawData != null ? ImageSource.FromStream(() => new System.IO.MemoryStream(imageRawData)) : null,
+                        HorizontalOptions = LayoutOptions.FillAndExpand,
+                        VerticalOptions = LayoutOptions.FillAndExpand,
+                        Aspect = Aspect.AspectFit,
+                        WidthRequest = 400,
+                        HeightRequest = 400,
+                    };
+
+                    // On Android the scroll view is disabled and made input-transparent so pinch and
+                    // pan gestures reach the container instead of being taken by scrolling.
+                    if (Device.RuntimePlatform == "Android")
+                    {
+                        scroll.IsEnabled = false;
+                        scroll.InputTransparent = true;
+                    }
+
+                    content = new PinchAndPanContainer
+                    {
+                        VerticalOptions = LayoutOptions.FillAndExpand,
+                        HorizontalOptions = LayoutOptions.FillAndExpand,
+                        Content = image
+                    };
+
+                    container.Children.Add(content);
+
+                    // Starts at 1.01 rather than 1.0, giving the container a scale slightly above the
+                    // initial value from the start.
+                    content.UpdateScale(1.01);
+
+                    scroll.Content = container;
+
+                    this.layoutMain.Children.Add(scroll);
+                }
+                catch (Exception ex)
+                {
+                    DisplayAlert("Telnevex", "No se pudo descargar la imagen, por favor verifique su conexión e intente nuevamente.", "Aceptar");
+                }
+            });
         }
 
         /// <summary>
@@ -452,55 +457,60 @@ namespace Telnevex
                 VerticalOptions = LayoutOptions.FillAndExpand,
             };
 
-            try
+            // The image is downloaded off the main thread, which stays free meanwhile; the
+            // popup shows it when it arrives.
+            Device.BeginInvokeOnMainThread(async () =>
             {
-                if (url == "")
-                    url = RestURL.productosZoomURI + "" + ean + ".jpg";
-
-                byte[] imageRawData = Util.DownloadImage(url, 5);
-
-                if (imageRawData == null)
+                try
                 {
-                    DisplayAlert("Telnevex", "Imagen no disponible.", "Aceptar");
+                    if (url == "")
+                        url = RestURL.productosZoomURI + "" + ean + ".jpg";
 
-                    return;
+                    byte[] imageRawData = await Task.Run(() => Util.DownloadImage(url, 5));
+
+                    if (imageRawData == null)
+                    {
+                        DisplayAlert("Telnevex", "Imagen no disponible.", "Aceptar");
+
+                        return;
+                    }
+
+                    var image = new Image()
+                    {
+                        Source = imageRawData != null ? ImageSource.FromStream(() => new System.IO.MemoryStream(imageRawData)) : null,
+                        HorizontalOptions = LayoutOptions.FillAndExpand,
+                        VerticalOptions = LayoutOptions.FillAndExpand,
+                        Aspect = Aspect.AspectFit,
+                        WidthRequest = 400,
+                        HeightRequest = 400,
+                    };
+
+                    if (Device.RuntimePlatform == "Android")
+                    {
+                        scroll.IsEnabled = false;
+                        scroll.InputTransparent = true;
+                    }
+
+                    content = new PinchAndPanContainer
+                    {
+                        VerticalOptions = LayoutOptions.FillAndExpand,
+                        HorizontalOptions = LayoutOptions.FillAndExpand,
+                        Content = image
+                    };
+
+                    container.Children.Add(content);
+
+                    content.UpdateScale(1.01);
+
+                    scroll.Content = container;
+
+                    this.layoutMain.Children.Add(scroll);
                 }
-
-                var image = new Image()
+                catch (Exception ex)
                 {
-                    Source = imageRawData != null ? ImageSource.FromStream(() => new System.IO.MemoryStream(imageRawData)) : null,
-                    HorizontalOptions = LayoutOptions.FillAndExpand,
-                    VerticalOptions = LayoutOptions.FillAndExpand,
-                    Aspect = Aspect.AspectFit,
-                    WidthRequest = 400,
-                    HeightRequest = 400,
-                };
-
-                if (Device.RuntimePlatform == "Android")
-                {
-                    scroll.IsEnabled = false;
-                    scroll.InputTransparent = true;
+                    DisplayAlert("Telnevex", "No se pudo descargar la imagen, por favor verifique su conexión e intente nuevamente.", "Aceptar");
                 }
-
-                content = new PinchAndPanContainer
-                {
-                    VerticalOptions = LayoutOptions.FillAndExpand,
-                    HorizontalOptions = LayoutOptions.FillAndExpand,
-                    Content = image
-                };
-
-                container.Children.Add(content);
-
-                content.UpdateScale(1.01);
-
-                scroll.Content = container;
-
-                this.layoutMain.Children.Add(scroll);
-            }
-            catch (Exception ex)
-            {
-                DisplayAlert("Telnevex", "No se pudo descargar la imagen, por favor verifique su conexión e intente nuevamente.", "Aceptar");
-            }
+            });
         }
     }
 }

@@ -232,7 +232,8 @@ namespace Telnevex
 
                         // Manual images are fetched right after the three manual levels are saved,
                         // because the downloads read those rows back from the database.
-                        await GetImagesManuales();
+                        if (!await GetImagesManuales())
+                            return false;
 
                         // GET: Home
                         var home_json = await RestService.CallRest("login/home2");
@@ -270,7 +271,8 @@ namespace Telnevex
                         {
                             App.Database.SaveAllItems(resCatalogo);
                             App.Database.UpdateItem(new catalogo_sync { id = 0, fecha = DateTime.Now });
-                            await GetImages(App.Database.GetImagenes("", false), perfil);
+                            if (!await GetImages(App.Database.GetImagenes("", false), perfil))
+                                return false;
                         }
                         else
                         {

@@ -93,6 +93,7 @@ namespace Telnevex
                         oLogin.id = 0;
                         oLogin.usuario = txtUsuario.Text;
                         oLogin.clave = txtContraseña.Text;
+                        oLogin.email = txtCorreo.Text;
                         oLogin.rol = "USER";
                         oLogin.sector = "";
                         oLogin.record_status = "A";

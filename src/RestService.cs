@@ -67,18 +67,10 @@ namespace Telnevex
                 {
                     httpClient.BaseAddress = new Uri(RestURL.baseAddress_);
 
+                    // The parameter is the JSON body; only the country goes in the query string.
                     var content = new StringContent(param, Encoding.UTF8, "application/json");
-                    
-                    if (param.Length == 0)
-                    {
-                        param += "db=" + App.Pais;
-                    }
-                    else
-                    {
-                        param += "&db=" + App.Pais;
-                    }
 
-                    var response = await httpClient.PostAsync(string.Format("{0}?{1}", methodUri, param), content).ConfigureAwait(true);  
+                    var response = await httpClient.PostAsync(string.Format("{0}?db={1}", methodUri, App.Pais), content).ConfigureAwait(true);  
 
                     if (response.StatusCode != System.Net.HttpStatusCode.OK)
                     {

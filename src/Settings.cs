@@ -1,5 +1,6 @@
 using Plugin.Settings;
 using Plugin.Settings.Abstractions;
+using Xamarin.Essentials;
 
 namespace Telnevex
 {
@@ -40,15 +41,17 @@ namespace Telnevex
    }
   }
 
+  // The password is kept in the device's secure storage (Keystore, Keychain), not in the
+  // preferences, which are plain text.
   public static string PasswordSettings
   {
    get
    {
-    return AppSettings.GetValueOrDefault(pwdKey, string.Empty);
+    return SecureStorage.GetAsync(pwdKey).Result ?? string.Empty;
    }
    set
    {
-    AppSettings.AddOrUpdateValue(pwdKey, value);
+    SecureStorage.SetAsync(pwdKey, value).Wait();
    }
   }
 

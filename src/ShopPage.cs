@@ -409,10 +409,9 @@ namespace Telnevex
 				numero++;
 				itemsTotal++;
 				// The unit price is read back from label2's display text, so label2 must keep the
-				// "$ <number>" format; a decimal or empty-after-trim price makes Convert.ToInt16
-				// throw, and values above 32767 overflow. Example: "$ 150" adds 150 to
-				// precioTotal.
-				precioTotal = precioTotal + Convert.ToInt16(label2.Text.Replace("$", "").Trim());
+				// "$ <number>" format; the number may have decimals and thousands separators of
+				// the device's culture. Example: "$ 150" adds 150 to precioTotal.
+				precioTotal = precioTotal + Convert.ToDouble(label2.Text.Replace("$", "").Trim());
 				label4.Text = numero.ToString();
 
 				lblItems.Text = itemsTotal.ToString();
@@ -432,7 +431,7 @@ namespace Telnevex
 					itemsTotal--;
 					// Must subtract exactly what the plus handler added for the same label text,
 					// or precioTotal drifts from the sum of the shown quantities.
-					precioTotal = precioTotal - Convert.ToInt16(label2.Text.Replace("$", "").Trim());
+					precioTotal = precioTotal - Convert.ToDouble(label2.Text.Replace("$", "").Trim());
 					lblItems.Text = itemsTotal.ToString();
 					lblTotal.Text = precioTotal.ToString("N2");
 				}

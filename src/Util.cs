@@ -1159,8 +1159,8 @@ namespace Telnevex
         }
 
         /// <summary>
-        /// Searches products with the lowercased text. The entry is cleared in every case,
-        /// including when the text is empty.
+        /// Searches products with the lowercased text and opens the results in the catalogue. The
+        /// entry is cleared in every case, including when the text is empty.
         /// </summary>
         public static void Buscar(CustomEntry entry, Page page)
         {
@@ -1173,6 +1173,11 @@ namespace Telnevex
                 {
                     UserDialogs.Instance.HideLoading();
                     page.DisplayAlert("Telnevex", "La búsqueda no arrojó ningún resultado.", "Cerrar");
+                }
+                else
+                {
+                    UserDialogs.Instance.HideLoading();
+                    MessagingCenter.Send<CustomPage>(new MainPageCatalogo(rta), "refresh");
                 }
             }
 
@@ -1289,8 +1294,9 @@ namespace Telnevex
         }
 
         /// <summary>
-        /// Retries any failure whose message does not mention 404. With the default of 5 it makes
-        /// at most 5 attempts in total. A 404 returns null at once.
+        /// Retries any failure whose message does not mention 404, and an answer without a
+        /// Content-Type. With the default of 5 it makes at most 5 attempts in total. A 404 returns
+        /// null at once.
         /// </summary>
         public static async Task<byte[]> DownloadImageAsync(string url, int retry = 5)
         {
@@ -1307,7 +1313,7 @@ namespace Telnevex
                     else
                     {
                         Console.WriteLine("***************RETRY1: " + retry.ToString() + " - " + url);
-                        var reintento = await DownloadImageAsync(url, retry);
+                        var reintento = retry > 1 ? await DownloadImageAsync(url, retry - 1) : null;
                         Console.WriteLine("***************OK2: " + retry.ToString() + " - " + url + " - " + (reintento?.Length ?? 0).ToString())  ;
                         return reintento;
                     }
@@ -1340,9 +1346,9 @@ namespace Telnevex
         }
 
         /// <summary>
-        /// The retry count goes down only when an exception is thrown. With retry 5 that gives at
-        /// most 5 attempts before null is returned. A message containing "404" stops at once with
-        /// null.
+        /// The retry count goes down when an exception is thrown or the answer has no
+        /// Content-Type. With retry 5 that gives at most 5 attempts before null is returned. A
+        /// message containing "404" stops at once with null.
         /// </summary>
         public static byte[] DownloadImage(string url, int retry = 5)
         {
@@ -1359,7 +1365,7 @@ namespace Telnevex
                     else
                     {
                         Console.WriteLine("***************RETRY1: " + retry.ToString() + " - " + url);
-                        var reintento = DownloadImage(url, retry);
+                        var reintento = retry > 1 ? DownloadImage(url, retry - 1) : null;
                         Console.WriteLine("***************OK2: " + retry.ToString() + " - " + url + " - " + (reintento?.Length ?? 0).ToString())  ;
                         return reintento;
                     }
@@ -1569,7 +1575,7 @@ namespace Telnevex
             {
                 Console.WriteLine("UrlIsValid error: " + ex.Message);
                 // A 404 is detected from the message text and grouped with the server errors as 2.
-                if (ex.Message.ToLower().Contains("404"))
+                if (ex.Message.ToLower().Contains("404") || ex.Response is HttpWebResponse error && (int)error.StatusCode >= 500 && (int)error.StatusCode <= 510)
                 {
                     return 2;
                 }

@@ -9,6 +9,7 @@ namespace Telnevex
         public int id { get; set; }
         public string usuario { get; set; }
         public string clave { get; set; }
+        public string email { get; set; }
         public string sector { get; set; }
         public string rol { get; set; }
         public DateTime record_update { get; set; }

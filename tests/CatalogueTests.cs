@@ -90,6 +90,7 @@ namespace Telnevex.Tests
             await phone.TapOn(page, e => e is Image i && i.Source is StreamImageSource && i.GestureRecognizers.Any(), "the product's image");
             var zoom = await phone.Screen<PopupPage>();
             Assert.True(PopupPage.isOpen);
+            await phone.Until(() => Phone.Visible(zoom).OfType<PinchAndPanContainer>().Any(), "the downloaded image");
             Assert.IsType<StreamImageSource>(await phone.On(() => Phone.Visible(zoom).OfType<PinchAndPanContainer>().Single().Content.GetValue(Image.SourceProperty)));
             await phone.Tap(zoom, "layoutClose");
             await phone.Screen<MainPageCatalogo>();
@@ -107,6 +108,21 @@ namespace Telnevex.Tests
             var ecommerce = await phone.Screen<PopupPage>();
             var shown = await phone.Shows(ecommerce);
             Assert.All(new[] { "Jugo de Naranja 1L", "Jugo natural de naranja", "Sin TACC", "jugo,de,naranja,1l" }, text => Assert.Contains(text, shown));
+        }
+
+        [Fact]
+        public async Task OnIOSTheImageOpensAfterTheArrows()
+        {
+            await using var phone = await Phone.Start(store => Phone.Config(store, 3, "0"), "iOS");
+            var page = await Catalogue(phone);
+            await phone.TapText(page, "Bebidas");
+            await phone.Platform.Tap((await Tiles(phone, page))[0]);
+            await phone.TapText(page, "JUGOS");
+            await phone.TapImage(page, "right2.png");
+            await phone.Until(() => Phone.Bullet(page) == 1, "the second image");
+
+            await phone.TapOn(page, e => e is Image i && i.Source is StreamImageSource && i.GestureRecognizers.Any(), "the product's image");
+            await phone.Screen<PopupPage>();
         }
 
         [Fact]

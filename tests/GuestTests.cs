@@ -95,7 +95,7 @@ namespace Telnevex.Tests
             await phone.Dialog("Registro realizado correctamente.");
             await phone.Screen<PreloginPage>();
             var user = phone.Backend.Store.Data["users"].AsArray().Last();
-            Assert.Equal(("vendedora", "Clave.1234", "USER"), ((string)user["usuario"], (string)user["clave"], (string)user["rol"]));
+            Assert.Equal(("vendedora", "Clave.1234", "USER", "otro@correo.test"), ((string)user["usuario"], (string)user["clave"], (string)user["rol"], (string)user["email"]));
         }
 
         [Fact]

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Plugin.Connectivity;
 using Telnevex.StandIn;
 using Xamarin.Forms;
@@ -71,7 +74,7 @@ namespace Telnevex.Tests
             ar["home"].AsArray().RemoveAt(1);
             await phone.Tap(menu, "btnSync");
             var confirm = await phone.Dialog("Se actualizará la información");
-            Assert.Contains("Última actualización: " + primera.ToString("dd/MM/yyyy hh:mm:ss"), confirm);
+            Assert.Contains("Última actualización: " + primera.ToString("dd/MM/yyyy HH:mm:ss"), confirm);
             await phone.Dialog("La actualización finalizó correctamente.");
 
             Assert.Equal("Aurora Plus", App.Database.GetMarca(10).nombre);
@@ -118,6 +121,21 @@ namespace Telnevex.Tests
             await phone.Tap(menu, "btnSync");
             await phone.Dialog("La actualización finalizó correctamente.");
             Assert.Null(App.Database.GetIconoById(1));
+
+            // A root that answers without a Content-Type: each image is asked for a few times,
+            // then left out.
+            var requests = 0;
+            await using var bare = WebApplication.Create(new[] { "--urls", "http://127.0.0.1:0" });
+            bare.Run(context => { Interlocked.Increment(ref requests); return context.Response.Body.WriteAsync(new byte[] { 1, 2, 3 }).AsTask(); });
+            await bare.StartAsync();
+            RestURL.baseURL = bare.Urls.First() + "/pim";
+            RestURL.UpdateRoot();
+            lock (phone.Platform.Dialogs)
+                phone.Platform.Dialogs.Clear();
+            await phone.Tap(menu, "btnSync");
+            await phone.Dialog("La actualización finalizó correctamente.");
+            Assert.Null(App.Database.GetIconoById(1));
+            Assert.True(requests > 0);
         }
 
         [Fact]
@@ -149,6 +167,11 @@ namespace Telnevex.Tests
         {
             await using var phone = await Phone.Start();
             await phone.LogIn("ar");
+            // A page shown over the app and closed again, after which the options still open pages.
+            await phone.On(() => App.menu.Navigation.PushModalAsync(new ContentPage()));
+            await phone.Screen<ContentPage>();
+            await phone.On(() => App.menu.Navigation.PopModalAsync());
+            await phone.Screen<MenuPage>();
             var master = (LeftMenuPageMaster)await phone.On(() => App.menu.Master);
             string Visible() => string.Join(",", new[] { 1, 2, 3, 4, 5 }.Where(i => master.FindByName<View>("btnOpcion" + i).IsVisible));
             Assert.Equal("1,2,5", await phone.On(Visible));

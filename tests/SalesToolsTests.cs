@@ -36,6 +36,7 @@ namespace Telnevex.Tests
 
             await phone.TapOn(page, e => e is Image i && i.Source is StreamImageSource && i.GestureRecognizers.Any(), "the display's image");
             var zoom = await phone.Screen<PopupPage>();
+            await phone.Until(() => Phone.Visible(zoom).OfType<PinchAndPanContainer>().Any(), "the downloaded image");
             Assert.Single(await phone.On(() => Phone.Visible(zoom).OfType<PinchAndPanContainer>().ToList()));
             await phone.Tap(zoom, "layoutClose");
             await phone.Screen<MainPageExhibidores>();
@@ -50,6 +51,22 @@ namespace Telnevex.Tests
             phone.Platform.Answers.Enqueue("caja");
             await phone.Tap(page, "btnSearch");
             await phone.Until(() => Platform.Render(page).Contains("Mueble de caja"), "the display found");
+        }
+
+        [Fact]
+        public async Task OnIOSTheDisplaysImageOpensAfterTheArrows()
+        {
+            await using var phone = await Phone.Start(store => Phone.Config(store, 3, "0"), "iOS");
+            var page = await FromSideMenu<MainPageExhibidores>(phone, "cl", "btnOpcion4");
+            await phone.TapText(page, "Exhibidores");
+            // The second image has no file on the server, so its row holds no bytes.
+            await phone.TapImage(page, "right2.png");
+            await phone.Until(() => Phone.Bullet(page) == 1, "the second image");
+            await phone.TapImage(page, "left2.png");
+            await phone.Until(() => Phone.Bullet(page) == 0, "the first image");
+
+            await phone.TapOn(page, e => e is Image i && i.Source is StreamImageSource && i.GestureRecognizers.Any(), "the display's image");
+            await phone.Screen<PopupPage>();
         }
 
         class BrokenShareSheet : IShare
@@ -126,7 +143,7 @@ namespace Telnevex.Tests
         [Fact]
         public async Task TheCouponsOfTheNewestProducts()
         {
-            await using var phone = await Phone.Start(store => Phone.Config(store, 3, "0"), "iOS");
+            await using var phone = await Phone.Start(store => { Phone.Config(store, 3, "0"); store.Data["users"][0]["id"] = 40000; }, "iOS");
             var menu = await phone.LogIn("ar");
             await phone.Tap(menu, "frame3");
             var page = await phone.Screen<CouponPage>();
@@ -146,7 +163,7 @@ namespace Telnevex.Tests
         [Fact]
         public async Task FillingTheShopCart()
         {
-            await using var phone = await Phone.Start(store => Phone.Config(store, 3, "0"), "iOS");
+            await using var phone = await Phone.Start(store => { Phone.Config(store, 3, "0"); store.Data["countries"]["ar"]["productos"][1]["precio"] = "40000"; }, "iOS");
             var menu = await phone.LogIn("ar");
             await phone.Tap(menu, "btnShop");
             var page = await phone.Screen<ShopPage>();
@@ -166,6 +183,12 @@ namespace Telnevex.Tests
             shown = await phone.Shows(page);
             Assert.Contains("lblItems: 2\n", shown);
             Assert.Contains("lblTotal: " + 300.ToString("N2") + "\n", shown);
+
+            var gaseosa = await phone.On(() => page.FindByName<StackLayout>("stackMenu").Children.First(r => Phone.Visible(r).OfType<Label>().Any(l => l.Text == "Gaseosa Cola 2L")));
+            await phone.Platform.Tap(await phone.On(() => Phone.Visible(gaseosa).OfType<Image>().First(i => (i.Source as FileImageSource)?.File == "mas.png")));
+            shown = await phone.Shows(page);
+            Assert.Contains("lblItems: 3\n", shown);
+            Assert.Contains("lblTotal: " + 40300.ToString("N2") + "\n", shown);
 
             await phone.TapImage(page, "confirmar.png");
             await phone.Dialog("El pedido fue registrado correctamente.");

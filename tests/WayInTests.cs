@@ -62,6 +62,7 @@ namespace Telnevex.Tests
             Assert.False(string.IsNullOrEmpty(App.Token));
             Assert.Equal("99", App.Database.GetUsuario(1).rol);
             Assert.Equal(("vendedor", "Ventas.2026!"), (Settings.UsernameSettings, Settings.PasswordSettings));
+            Assert.DoesNotContain("Ventas.2026!", File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "settings.json")));
             Assert.Equal(4, App.Database.GetCatalogoAll().Count);
             var master = await phone.On(() => App.menu.Master);
             Assert.Equal("VENDEDOR", await phone.On(() => master.FindByName<Label>("lblUsuario").Text));
@@ -177,6 +178,13 @@ namespace Telnevex.Tests
             await phone.On(() => paises.SelectedIndex = 0);
             await phone.Tap(page, "btnEnviar");
             await phone.Dialog("Ya existe una solicitud");
+            Assert.IsType<NewUserPage>(await phone.On(() => phone.Platform.Screen));
+
+            // The backend does not answer.
+            RestURL.baseAddress_ = "http://127.0.0.1:9/";
+            await phone.Type(page, "txtMail", "ana@ventas.test");
+            await phone.Tap(page, "btnEnviar");
+            await phone.Dialog("Ocurrió un error al enviar la solicitud.");
             Assert.IsType<NewUserPage>(await phone.On(() => phone.Platform.Screen));
         }
 
