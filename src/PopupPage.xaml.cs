@@ -372,7 +372,7 @@ namespace Telnevex
                     // alert.
                     if(imageRawData == null)
                     {
-                        DisplayAlert("Telnevex", "Imagen no disponible.", "Aceptar");
+                        await DisplayAlert("Telnevex", "Imagen no disponible.", "Aceptar");
 
                         return;
                     }
@@ -416,7 +416,7 @@ namespace Telnevex
                 }
                 catch (Exception ex)
                 {
-                    DisplayAlert("Telnevex", "No se pudo descargar la imagen, por favor verifique su conexión e intente nuevamente.", "Aceptar");
+                    await DisplayAlert("Telnevex", "No se pudo descargar la imagen, por favor verifique su conexión e intente nuevamente.", "Aceptar");
                 }
             });
         }
@@ -470,7 +470,7 @@ namespace Telnevex
 
                     if (imageRawData == null)
                     {
-                        DisplayAlert("Telnevex", "Imagen no disponible.", "Aceptar");
+                        await DisplayAlert("Telnevex", "Imagen no disponible.", "Aceptar");
 
                         return;
                     }
@@ -508,7 +508,7 @@ namespace Telnevex
                 }
                 catch (Exception ex)
                 {
-                    DisplayAlert("Telnevex", "No se pudo descargar la imagen, por favor verifique su conexión e intente nuevamente.", "Aceptar");
+                    await DisplayAlert("Telnevex", "No se pudo descargar la imagen, por favor verifique su conexión e intente nuevamente.", "Aceptar");
                 }
             });
         }
