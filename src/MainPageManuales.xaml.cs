@@ -494,7 +494,6 @@ namespace Telnevex
                     // addDetalle is reset so a later subcategory tap can expand its details.
                     nivel = 1;
                     id_categoria = cat.id;
-                    gridHeader.BackgroundColor = Color.FromHex(cat.color);
                     addDetalle = false;
                     ShowSubcategorias();
                 };
