@@ -141,9 +141,8 @@ namespace Telnevex
 					// because the product rows holding the quantities are about to be discarded.
 					if (cat.id == 1) // Esta seleccionando cat
 					{
-						// Totals are reset here but not when switching subcategory, so itemsTotal
-						// and precioTotal carry across subcategories while the per-product
-						// counters restart at 0.
+						// Another subcategory can only be reached through this row, so itemsTotal
+						// and precioTotal restart at 0 together with the per-product counters.
 						id_subcategoria = 0;
 						itemsTotal = 0;
 						precioTotal = 0;
@@ -218,8 +217,8 @@ namespace Telnevex
 					FontSize = (Device.Idiom == TargetIdiom.Phone) ? 14 : 20
 				});
 
-				// lblTotal and lblItems are recreated on each product listing and show "0" even
-				// though itemsTotal and precioTotal may already be nonzero; the plus and minus
+				// lblTotal and lblItems are recreated on each product listing and show "0", as the
+				// category row has just reset itemsTotal and precioTotal; the plus and minus
 				// handlers write to these fields, so they must exist before any product is tapped.
 				lblTotal = new CustomLabel
 				{

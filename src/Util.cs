@@ -744,7 +744,7 @@ namespace Telnevex
                             if (image != null)
                             {
                                 item.imagen = image;
-                                total += image.Length;
+                                System.Threading.Interlocked.Add(ref total, image.Length);
                                 App.Database.UpdateItem(item);
                                 Console.WriteLine(RestURL.rootURI + SanitizeFilename(item.nombre.ToLower()) + ".jpg - bytes: " + image.Length.ToString() + " -> " + DateTime.Now.ToLongDateString() + " " + DateTime.Now.ToLongTimeString());
                             }
@@ -759,7 +759,7 @@ namespace Telnevex
                                 if (image != null)
                                 {
                                     item.imagen = image;
-                                    total += image.Length;
+                                    System.Threading.Interlocked.Add(ref total, image.Length);
                                     App.Database.UpdateItem(item);
                                     Console.WriteLine(RestURL.rootURI + item.img1.Trim() + " - bytes: " + image.Length.ToString() + " -> " + DateTime.Now.ToLongDateString() + " " + DateTime.Now.ToLongTimeString());
                                 }
@@ -786,7 +786,7 @@ namespace Telnevex
                             if (image != null)
                             {
                                 item.imagen = image;
-                                total += image.Length;
+                                System.Threading.Interlocked.Add(ref total, image.Length);
                                 App.Database.UpdateItem(item);
                                 Console.WriteLine(img + " - bytes: " + image.Length.ToString() + " -> " + DateTime.Now.ToLongDateString() + " " + DateTime.Now.ToLongTimeString());
                             }
@@ -802,7 +802,7 @@ namespace Telnevex
                                     if (image != null)
                                     {
                                         item.lanzamiento = image;
-                                        total += image.Length;
+                                        System.Threading.Interlocked.Add(ref total, image.Length);
                                         App.Database.UpdateItem(item);
                                         Console.WriteLine(img3 + " - bytes: " + image.Length.ToString() + " -> " + DateTime.Now.ToLongDateString() + " " + DateTime.Now.ToLongTimeString());
                                     }
@@ -812,7 +812,7 @@ namespace Telnevex
                             if (image != null)
                             {
                                 item.infaltable = image;
-                                total += image.Length;
+                                System.Threading.Interlocked.Add(ref total, image.Length);
                                 App.Database.UpdateItem(item);
                                 Console.WriteLine(RestURL.infaltablesURI + SanitizeFilename(item.nombre.ToLower()) + "_infaltable.png - bytes: " + image.Length.ToString() + " -> " + DateTime.Now.ToLongDateString() + " " + DateTime.Now.ToLongTimeString());
                             }
@@ -831,7 +831,7 @@ namespace Telnevex
                             if (image != null)
                             {
                                 item.imagen = image;
-                                total += image.Length;
+                                System.Threading.Interlocked.Add(ref total, image.Length);
                                 App.Database.UpdateItem(item);
                                 Console.WriteLine(RestURL.rootURI + item.img_baja.Trim() + " - bytes: " + image.Length.ToString() + " -> " + DateTime.Now.ToLongDateString() + " " + DateTime.Now.ToLongTimeString());
                             }
@@ -850,7 +850,7 @@ namespace Telnevex
                             if (image != null)
                             {
                                 item.imagen = image;
-                                total += image.Length;
+                                System.Threading.Interlocked.Add(ref total, image.Length);
                                 App.Database.UpdateItem(item);
                                 Console.WriteLine(RestURL.rootURI + item.img_baja.Trim() + " - bytes: " + image.Length.ToString() + " -> " + DateTime.Now.ToLongDateString() + " " + DateTime.Now.ToLongTimeString());
                             }
@@ -872,7 +872,7 @@ namespace Telnevex
                             if (image != null)
                             {
                                 item.imagen = image;
-                                total += image.Length;
+                                System.Threading.Interlocked.Add(ref total, image.Length);
                                 App.Database.UpdateItem(item);
                                 Console.WriteLine(RestURL.rootURI + item.img_app.Trim() + " - bytes: " + image.Length.ToString() + " -> " + DateTime.Now.ToLongDateString() + " " + DateTime.Now.ToLongTimeString());
                             }
@@ -892,7 +892,7 @@ namespace Telnevex
                             if (image != null)
                             {
                                 item.logo_b = image;
-                                total += image.Length;
+                                System.Threading.Interlocked.Add(ref total, image.Length);
                                 App.Database.UpdateItem(item);
                                 Console.WriteLine(RestURL.rootURI + item.img1.Trim() + " - bytes: " + image.Length.ToString() + " -> " + DateTime.Now.ToLongDateString() + " " + DateTime.Now.ToLongTimeString());
                             }
@@ -913,7 +913,7 @@ namespace Telnevex
                             if (image != null)
                             {
                                 item.url_b = image;
-                                total += image.Length;
+                                System.Threading.Interlocked.Add(ref total, image.Length);
                             }
                             else
                                 item.url_b = null;
@@ -972,7 +972,7 @@ namespace Telnevex
                                     if (image != null)
                                     {
                                         img.imagen = image;
-                                        total += image.Length;
+                                        System.Threading.Interlocked.Add(ref total, image.Length);
                                     }
                                     else
                                         img.imagen = null;
@@ -1010,7 +1010,7 @@ namespace Telnevex
                             if (image != null)
                             {
                                 img1.imagen = image;
-                                total += image.Length;
+                                System.Threading.Interlocked.Add(ref total, image.Length);
                             }
                             else
                                 img1.imagen = null;
@@ -1069,7 +1069,7 @@ namespace Telnevex
                                     if (image != null)
                                     {
                                         img.imagen = image;
-                                        total += image.Length;
+                                        System.Threading.Interlocked.Add(ref total, image.Length);
                                     }
                                     else
                                         img.imagen = null;
@@ -1106,7 +1106,7 @@ namespace Telnevex
                             if (image != null)
                             {
                                 img1.imagen = image;
-                                total += image.Length;
+                                System.Threading.Interlocked.Add(ref total, image.Length);
                             }
                             else
                                 img1.imagen = null;
