@@ -158,7 +158,7 @@ namespace Telnevex {
 					// always requested from the Argentina root, whatever country was chosen
 					// earlier.
 					App.Pais = "ar";
-					string query = await RestService.CallRest_ ("config", App.Token, string.Empty, "config", "GET", null);
+					string query = await RestService.CallRest_ (RestURL.configURI_, App.Token, string.Empty, "config", "GET", null);
 
 					// A null or non-array response makes the foreach throw, which is caught below
 					// and returns false; the fields keep their defaults, so every country stays

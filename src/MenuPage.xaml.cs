@@ -117,7 +117,7 @@ namespace Telnevex
                     {
                         // A lightweight ping with the current token runs first, so an expired
                         // session is caught before the longer sync starts.
-                        string result  = await RestService.CallRest_("ping", App.Token, string.Empty, string.Empty, "GET", null);
+                        string result  = await RestService.CallRest_(RestURL.pingURI, App.Token, string.Empty, string.Empty, "GET", null);
                         if (Util.IsUnauthorized(result))
                         {
                             await DisplayAlert("Telnevex", "Debe iniciar sesión nuevamente.", "Aceptar");

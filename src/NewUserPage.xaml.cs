@@ -73,7 +73,7 @@ namespace Telnevex
                 UserDialogs.Instance.ShowLoading("Cargando...");
 
                 pais_origen_other = txtPais.Text ?? string.Empty;
-                string uri = "user/signup-request-app?user_name=" + Uri.EscapeDataString(txtNombre.Text.Trim()) + "&user_country=" + App.Pais + "&user_country_origin=" + pais_origen + "&user_country_origin_other=" + Uri.EscapeDataString(pais_origen_other) + "&user_email=" + Uri.EscapeDataString(txtMail.Text.Trim());
+                string uri = RestURL.registerURI + "?user_name=" + Uri.EscapeDataString(txtNombre.Text.Trim()) + "&user_country=" + App.Pais + "&user_country_origin=" + pais_origen + "&user_country_origin_other=" + Uri.EscapeDataString(pais_origen_other) + "&user_email=" + Uri.EscapeDataString(txtMail.Text.Trim());
 
                 signup signup;
                 try
@@ -137,7 +137,7 @@ namespace Telnevex
 
                 if (CrossConnectivity.Current.IsConnected)
                 {
-                    string rest = await RestService.CallRest_("pais", App.Token, String.Empty, "paises", "GET");
+                    string rest = await RestService.CallRest_(RestURL.paisURI_, App.Token, String.Empty, "paises", "GET");
                     var paisesList = JsonConvert.DeserializeObject<List<pais>>(rest);
 
                     paisesList.Add(new pais { codigo = "", nombre = "Otro" });

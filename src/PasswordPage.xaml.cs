@@ -81,7 +81,7 @@ namespace Telnevex
                     };
                     // The request body holds only the new password; the user is identified by
                     // App.Token.
-                    var dataRest = await RestService.CallRest_("user/password", App.Token, string.Empty, string.Empty, "POST", dic);
+                    var dataRest = await RestService.CallRest_(RestURL.passwordURI, App.Token, string.Empty, string.Empty, "POST", dic);
 
                     var data = dataRest.ToString();
                     // Success is read from the first element only; an empty list or a null user

@@ -178,7 +178,7 @@ namespace Telnevex
                     if (forceSync || ultSync.Date != DateTime.Now.Date || ultSync.ToString("tt", new CultureInfo("en-US")).ToLower() != DateTime.Now.ToString("tt", new CultureInfo("en-US")).ToLower())
                     {
                         // GET: Marcas
-                        var marca_json = await RestService.CallRest("login/marcas2");
+                        var marca_json = await RestService.CallRest(RestURL.marcasURI);
                         var json = marca_json;
                         var resMarcas = JsonConvert.DeserializeObject<List<marca>>(json);
 
@@ -199,14 +199,14 @@ namespace Telnevex
                         App.Database.SaveAllItems(resMarcas);
 
                         // GET: Lineas
-                        var sub_json = await RestService.CallRest("login/lineas2");
+                        var sub_json = await RestService.CallRest(RestURL.lineasURI);
                         json = sub_json;
                         var resSubcategorias = JsonConvert.DeserializeObject<List<subcategoria>>(json);
                         App.Database.CleanSubcategorias();
                         App.Database.SaveAllItems(resSubcategorias);
 
                         // GET: Categorias
-                        var cat_json = await RestService.CallRest("login/categorias2");
+                        var cat_json = await RestService.CallRest(RestURL.categoriasURI);
                         json = cat_json;
                         var resCategorias = JsonConvert.DeserializeObject<List<categoria>>(json);
                         App.Database.CleanCategorias();
@@ -215,17 +215,17 @@ namespace Telnevex
                         // GET: Manuales
                         App.Database.CleanManuales();
 
-                        var man1_json = await RestService.CallRest("login/manuales_nivel1");
+                        var man1_json = await RestService.CallRest(RestURL.manualescatURI);
                         json = man1_json;
                         var resManual1 = JsonConvert.DeserializeObject<List<manuales_cat>>(json);
                         App.Database.SaveAllItems(resManual1);
 
-                        var man2_json = await RestService.CallRest("login/manuales_nivel2");
+                        var man2_json = await RestService.CallRest(RestURL.manualesubcatURI);
                         json = man2_json;
                         var resManual2 = JsonConvert.DeserializeObject<List<manuales_subcat>>(json);
                         App.Database.SaveAllItems(resManual2);
 
-                        var man3_json = await RestService.CallRest("login/manuales_nivel3");
+                        var man3_json = await RestService.CallRest(RestURL.manualesdetalleURI);
                         json = man3_json;
                         var resManual3 = JsonConvert.DeserializeObject<List<manuales_detalle>>(json);
                         App.Database.SaveAllItems(resManual3);
@@ -236,7 +236,7 @@ namespace Telnevex
                             return false;
 
                         // GET: Home
-                        var home_json = await RestService.CallRest("login/home2");
+                        var home_json = await RestService.CallRest(RestURL.homeURI);
                         json = home_json;
                         var resHomes = JsonConvert.DeserializeObject<List<home>>(json);
 
@@ -259,7 +259,7 @@ namespace Telnevex
                         }
 
                         // GET: Catalogo
-                        var prod_json = await RestService.CallRest("login/productos");
+                        var prod_json = await RestService.CallRest(RestURL.catalogoURI);
                         json = prod_json;
                         var resCatalogo = JsonConvert.DeserializeObject<List<productos>>(json);
 

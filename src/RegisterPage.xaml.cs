@@ -102,7 +102,7 @@ namespace Telnevex
                         var myContent = JsonConvert.SerializeObject(oLogin);
                         myContent = "{\"registro\": [" + myContent + "]}";
 
-                        var result = await RestService.CallRest("login/registro", myContent);
+                        var result = await RestService.CallRest(RestURL.registroURI, myContent);
                         if (result != "error")
                         {
                             UserDialogs.Instance.HideLoading();
@@ -139,7 +139,7 @@ namespace Telnevex
             {
                 UserDialogs.Instance.ShowLoading("Cargando");
                 string result;
-                result = await RestService.CallRest("login/usuarios", string.Empty, true);
+                result = await RestService.CallRest(RestURL.usuariosURI, string.Empty, true);
                 lista = JsonConvert.DeserializeObject<List<login>>(result);
                 UserDialogs.Instance.HideLoading();
                 res = true;

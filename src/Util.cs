@@ -183,17 +183,17 @@ namespace Telnevex
 
                 // Chile and Argentina use the newer products endpoint. Other countries use the
                 // older one.
-                await GetData<productos>((App.Pais == "cl" || App.Pais == "ar") ? "products_new" : "products", "products");
-                await GetData<producto_competencia>("producto-competencia", "producto_competencia");
-                await GetData<subcategoria>((App.Pais == "cl") ? "subcategorias_new" : "subcategorias", "subcategorias");
+                await GetData<productos>((App.Pais == "cl" || App.Pais == "ar") ? RestURL.productos_cl_URI : RestURL.catalogoURI_, "products");
+                await GetData<producto_competencia>(RestURL.competenciaURI_, "producto_competencia");
+                await GetData<subcategoria>((App.Pais == "cl") ? RestURL.subcategorias_cl_URI : RestURL.lineasURI_, "subcategorias");
 
                 if (App.Pais == "ar" || App.Pais == "cl")
                 {
                     // GetData stores the products_new rows. The same endpoint is then called again
                     // so the nested clusters can be pulled out of each product.
-                    await GetData<productos_new>("products_new_ft", "products");
+                    await GetData<productos_new>(RestURL.lanzamientosURI, "products");
 
-                    var json = await RestService.CallRest_("products_new_ft", App.Token, string.Empty, "products");
+                    var json = await RestService.CallRest_(RestURL.lanzamientosURI, App.Token, string.Empty, "products");
                     var productos = JsonConvert.DeserializeObject<List<productos>>(json);
 
                     var clusters = new List<cluster_new>();
@@ -228,9 +228,9 @@ namespace Telnevex
 
                 if (App.Pais == "cl")
                 {
-                    await GetData<exhibidor>("exhibidores_y_muebles_all_new", "exhibidores-muebles");
+                    await GetData<exhibidor>(RestURL.exhibidoresURI, "exhibidores-muebles");
 
-                    var json1 = await RestService.CallRest_("exhibidores_y_muebles_all_new", App.Token, string.Empty, "exhibidores-muebles");
+                    var json1 = await RestService.CallRest_(RestURL.exhibidoresURI, App.Token, string.Empty, "exhibidores-muebles");
                     var exhibidores = JsonConvert.DeserializeObject<List<exhibidor>>(json1);
 
                     // Exhibition images come nested inside each display, so they are flattened
@@ -299,12 +299,12 @@ namespace Telnevex
                     }
 
                     // Promotions are requested per user, so the user id goes in the query string.
-                    await GetData<promocion_pack>("promociones_y_packs_new?userid=" + App.UserId.ToString(), "promocion-pack");
+                    await GetData<promocion_pack>(RestURL.packs_cl_URI + "?userid=" + App.UserId.ToString(), "promocion-pack");
                 }
 
                 // The products endpoint is called once more to rebuild the cluster table. As with
                 // cluster_new, that table is replaced only when the response contains clusters.
-                var json2 = await RestService.CallRest_((App.Pais == "cl" || App.Pais == "ar") ? "products_new" : "products", App.Token, string.Empty, "products");
+                var json2 = await RestService.CallRest_((App.Pais == "cl" || App.Pais == "ar") ? RestURL.productos_cl_URI : RestURL.catalogoURI_, App.Token, string.Empty, "products");
                 var dataList = JsonConvert.DeserializeObject<List<productos>>(json2);
                 var clusters2 = new List<cluster>();
 
@@ -320,7 +320,7 @@ namespace Telnevex
                 }
 
                 var dbDataHome = App.Database.GetHomeList(true);
-                var json3 = await RestService.CallRest_("home", App.Token, string.Empty, "home");
+                var json3 = await RestService.CallRest_(RestURL.homeURI_, App.Token, string.Empty, "home");
                 var homes = JsonConvert.DeserializeObject<List<home>>(json3);
 
                 if (dbDataHome.Count > 0)
@@ -372,7 +372,7 @@ namespace Telnevex
                 }
 
                 var dbData = App.Database.GetMarcas(true);
-                var json4 = await RestService.CallRest_("marcas", App.Token, string.Empty, "marcas");
+                var json4 = await RestService.CallRest_(RestURL.marcasURI_, App.Token, string.Empty, "marcas");
                 var marcas = JsonConvert.DeserializeObject<List<marca>>(json4);
 
                 if (dbData.Count > 0)
@@ -422,7 +422,7 @@ namespace Telnevex
                 }
 
                 var dbDataCat = App.Database.GetCategorias(true);
-                var json5 = await RestService.CallRest_("categorias", App.Token, string.Empty, "categorias");
+                var json5 = await RestService.CallRest_(RestURL.categoriasURI_, App.Token, string.Empty, "categorias");
                 var cats = JsonConvert.DeserializeObject<List<categoria>>(json5);
 
                 if (dbDataCat.Count > 0)
@@ -477,7 +477,7 @@ namespace Telnevex
                 }
 
                 var dbDataProdImg = App.Database.GetImagenes(string.Empty, true);
-                var json6 = await RestService.CallRest_("producto-images", App.Token, string.Empty, "producto_images");
+                var json6 = await RestService.CallRest_(RestURL.imagenesURI_, App.Token, string.Empty, "producto_images");
                 var prodImg = JsonConvert.DeserializeObject<List<producto_imagen>>(json6);
 
                 if (dbDataProdImg.Count > 0)
@@ -528,7 +528,7 @@ namespace Telnevex
                 if (App.Pais != "cl")
                 {
                     var dbDataManCat = App.Database.GetManualesCat(true);
-                    var json7 = await RestService.CallRest_("manual-nivel1", App.Token, string.Empty, "manual_nivel1");
+                    var json7 = await RestService.CallRest_(RestURL.manualescatURI_, App.Token, string.Empty, "manual_nivel1");
                     var manCat = JsonConvert.DeserializeObject<List<manuales_cat>>(json7);
 
                     if (dbDataManCat.Count > 0)
@@ -577,7 +577,7 @@ namespace Telnevex
                     }
 
                     var dbDataManSCat = App.Database.GetManualesSubcat(true);
-                    var json8 = await RestService.CallRest_("manual-nivel2", App.Token, string.Empty, "manual_nivel2");
+                    var json8 = await RestService.CallRest_(RestURL.manualesubcatURI_, App.Token, string.Empty, "manual_nivel2");
                     var manSCat = JsonConvert.DeserializeObject<List<manuales_subcat>>(json8);
 
                     if (dbDataManSCat.Count > 0)
@@ -626,7 +626,7 @@ namespace Telnevex
                     }
 
                     var dbDataManDet = App.Database.GetManualesDetalle(true);
-                    var json9 = await RestService.CallRest_("manual-nivel3", App.Token, string.Empty, "manual_nivel3");
+                    var json9 = await RestService.CallRest_(RestURL.manualesdetalleURI_, App.Token, string.Empty, "manual_nivel3");
                     var manDet = JsonConvert.DeserializeObject<List<manuales_detalle>>(json9);
 
                     if (dbDataManDet.Count > 0)
