@@ -25,12 +25,8 @@ namespace Telnevex
                 InJustDecodeBounds = true
             };
 
-            var bitmap = BitmapFactory.DecodeByteArray(imageBytes, 0, imageBytes.Length, options);
-
-            int imageHeight = options.OutHeight;
-            int imageWidth = options.OutWidth;
-
-            return new Size(imageWidth, imageHeight);
+            BitmapFactory.DecodeByteArray(imageBytes, 0, imageBytes.Length, options);
+            return new Size(options.OutWidth, options.OutHeight);
         }
     }
 }

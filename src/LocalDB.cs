@@ -23,8 +23,7 @@ namespace Telnevex
             get
             {
                 var folder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments);
-                var dbName = System.IO.Path.Combine(folder, "telnevex.db");
-                return dbName;
+                return System.IO.Path.Combine(folder, "telnevex.db");
             }
         }
 

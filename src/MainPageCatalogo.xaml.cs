@@ -306,8 +306,7 @@ namespace Telnevex
             gridHeader.BackgroundColor = Color.FromHex("#3a68af");
             stackCatalogo.BackgroundColor = Color.FromHex("#f6f6f6");
 
-            var layoutCategoria = DrawCategoria();
-            stackMenu.Children.Add(layoutCategoria);
+            stackMenu.Children.Add(DrawCategoria());
         }
         /// <summary>
         /// With id_marca == 0, this builds the brand list for id_categoria. With a brand chosen, it

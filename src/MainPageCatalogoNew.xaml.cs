@@ -98,14 +98,13 @@ namespace Telnevex
             var gestureSearch = new TapGestureRecognizer();
             gestureSearch.Tapped += async (s, e) =>
             {
-                PromptResult result = await UserDialogs.Instance.PromptAsync(new PromptConfig()
+                PromptResult pResult = await UserDialogs.Instance.PromptAsync(new PromptConfig()
                 {
                     InputType = Acr.UserDialogs.InputType.Name,
                     OkText = "Buscar",
                     Title = "Ingresa tu búsqueda"
                 });
 
-                PromptResult pResult = result;
                 // A cancelled prompt or whitespace-only text does nothing. The search never runs
                 // on an empty term.
                 if (pResult.Ok && !String.IsNullOrWhiteSpace(pResult.Text))
@@ -218,14 +217,13 @@ namespace Telnevex
             var gestureSearch = new TapGestureRecognizer();
             gestureSearch.Tapped += async (s, e) =>
             {
-                PromptResult result = await UserDialogs.Instance.PromptAsync(new PromptConfig()
+                PromptResult pResult = await UserDialogs.Instance.PromptAsync(new PromptConfig()
                 {
                     InputType = Acr.UserDialogs.InputType.Name,
                     OkText = "Buscar",
                     Title = "Ingresa tu búsqueda"
                 });
 
-                PromptResult pResult = result;
                 if (pResult.Ok && !String.IsNullOrWhiteSpace(pResult.Text))
                 {
                     try
@@ -303,14 +301,13 @@ namespace Telnevex
             var gestureSearch = new TapGestureRecognizer();
             gestureSearch.Tapped += async (s, e) =>
             {
-                PromptResult result = await UserDialogs.Instance.PromptAsync(new PromptConfig()
+                PromptResult pResult = await UserDialogs.Instance.PromptAsync(new PromptConfig()
                 {
                     InputType = Acr.UserDialogs.InputType.Name,
                     OkText = "Buscar",
                     Title = "Ingresa tu búsqueda"
                 });
 
-                PromptResult pResult = result;
                 if (pResult.Ok && !String.IsNullOrWhiteSpace(pResult.Text))
                 {
                     try

@@ -82,13 +82,12 @@ namespace Telnevex
             var TapSearch = new TapGestureRecognizer();
             TapSearch.Tapped += async (s, e) =>
             {
-                PromptResult p = await UserDialogs.Instance.PromptAsync(new PromptConfig
+                PromptResult pResult = await UserDialogs.Instance.PromptAsync(new PromptConfig
                 {
                     InputType = InputType.Name,
                     OkText = "Buscar",
                     Title = "Ingresa tu búsqueda"
                 });
-                var pResult = p;
 
                 // A cancelled prompt or blank text does nothing, so the current view stays.
                 if (pResult.Ok && !string.IsNullOrWhiteSpace(pResult.Text))
@@ -247,7 +246,7 @@ namespace Telnevex
 
             // One representative exhibidor per nivel1_nombre supplies the tile's id, name and
             // colours, and the tiles are ordered by nivel1_orden.
-            var categorias = App.Database.GetExhibidores().GroupBy(e => e.nivel1_nombre).Select(e => e.First()).OrderBy(e => e.nivel1_orden).ToList().ToList();
+            var categorias = App.Database.GetExhibidores().GroupBy(e => e.nivel1_nombre).Select(e => e.First()).OrderBy(e => e.nivel1_orden).ToList();
             foreach (var cat in categorias)
             {
                 // i is the column (0 or 1) and j is the row. After two tiles i is reset and j

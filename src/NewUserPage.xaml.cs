@@ -125,7 +125,7 @@ namespace Telnevex
 
             UserDialogs.Instance.ShowLoading("Cargando...");
 
-            var x = await InitialSync();
+            await InitialSync();
 
             UserDialogs.Instance.HideLoading();
         }

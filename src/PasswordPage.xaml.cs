@@ -81,9 +81,8 @@ namespace Telnevex
                     };
                     // The request body holds only the new password; the user is identified by
                     // App.Token.
-                    var dataRest = await RestService.CallRest_(RestURL.passwordURI, App.Token, string.Empty, string.Empty, "POST", dic);
+                    var data = await RestService.CallRest_(RestURL.passwordURI, App.Token, string.Empty, string.Empty, "POST", dic);
 
-                    var data = dataRest.ToString();
                     // Success is read from the first element only; an empty list or a null user
                     // throws and ends up in the catch below.
                     var usuario = JsonConvert.DeserializeObject<List<root_login>>(data)[0];

@@ -271,7 +271,7 @@ namespace Telnevex
             };
             this.layoutClose.GestureRecognizers.Add(gestoClose);
 
-            webView.Source = (WebViewSource)url; 
+            webView.Source = url; 
         }
 
         /// <summary>

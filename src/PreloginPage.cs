@@ -178,8 +178,7 @@ namespace Telnevex
                     if (forceSync || ultSync.Date != DateTime.Now.Date || ultSync.ToString("tt", new CultureInfo("en-US")).ToLower() != DateTime.Now.ToString("tt", new CultureInfo("en-US")).ToLower())
                     {
                         // GET: Marcas
-                        var marca_json = await RestService.CallRest(RestURL.marcasURI);
-                        var json = marca_json;
+                        var json = await RestService.CallRest(RestURL.marcasURI);
                         var resMarcas = JsonConvert.DeserializeObject<List<marca>>(json);
 
                         List<marca> marcas_db = App.Database.GetMarcas();
@@ -199,15 +198,13 @@ namespace Telnevex
                         App.Database.SaveAllItems(resMarcas);
 
                         // GET: Lineas
-                        var sub_json = await RestService.CallRest(RestURL.lineasURI);
-                        json = sub_json;
+                        json = await RestService.CallRest(RestURL.lineasURI);
                         var resSubcategorias = JsonConvert.DeserializeObject<List<subcategoria>>(json);
                         App.Database.CleanSubcategorias();
                         App.Database.SaveAllItems(resSubcategorias);
 
                         // GET: Categorias
-                        var cat_json = await RestService.CallRest(RestURL.categoriasURI);
-                        json = cat_json;
+                        json = await RestService.CallRest(RestURL.categoriasURI);
                         var resCategorias = JsonConvert.DeserializeObject<List<categoria>>(json);
                         App.Database.CleanCategorias();
                         App.Database.SaveAllItems(resCategorias);
@@ -215,18 +212,15 @@ namespace Telnevex
                         // GET: Manuales
                         App.Database.CleanManuales();
 
-                        var man1_json = await RestService.CallRest(RestURL.manualescatURI);
-                        json = man1_json;
+                        json = await RestService.CallRest(RestURL.manualescatURI);
                         var resManual1 = JsonConvert.DeserializeObject<List<manuales_cat>>(json);
                         App.Database.SaveAllItems(resManual1);
 
-                        var man2_json = await RestService.CallRest(RestURL.manualesubcatURI);
-                        json = man2_json;
+                        json = await RestService.CallRest(RestURL.manualesubcatURI);
                         var resManual2 = JsonConvert.DeserializeObject<List<manuales_subcat>>(json);
                         App.Database.SaveAllItems(resManual2);
 
-                        var man3_json = await RestService.CallRest(RestURL.manualesdetalleURI);
-                        json = man3_json;
+                        json = await RestService.CallRest(RestURL.manualesdetalleURI);
                         var resManual3 = JsonConvert.DeserializeObject<List<manuales_detalle>>(json);
                         App.Database.SaveAllItems(resManual3);
 
@@ -236,8 +230,7 @@ namespace Telnevex
                             return false;
 
                         // GET: Home
-                        var home_json = await RestService.CallRest(RestURL.homeURI);
-                        json = home_json;
+                        json = await RestService.CallRest(RestURL.homeURI);
                         var resHomes = JsonConvert.DeserializeObject<List<home>>(json);
 
                         // Home rows are upserted rather than cleared, so stored images survive. An
@@ -259,8 +252,7 @@ namespace Telnevex
                         }
 
                         // GET: Catalogo
-                        var prod_json = await RestService.CallRest(RestURL.catalogoURI);
-                        json = prod_json;
+                        json = await RestService.CallRest(RestURL.catalogoURI);
                         var resCatalogo = JsonConvert.DeserializeObject<List<productos>>(json);
 
                         // A max id of 0 means the local catalog is empty. All products are

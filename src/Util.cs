@@ -861,10 +861,9 @@ namespace Telnevex
                 else if (lista as List<home> != null)
                 {
                     Console.WriteLine("Inicio descarga " + typeof(T).FullName + ": " + DateTime.Now.ToLongDateString() + " " + DateTime.Now.ToLongTimeString());
-                    var q = (lista as List<home>);
                     // Home entries are not filtered by record_status, so every entry passed in is
                     // downloaded.
-                    await Task.Factory.StartNew(() => Parallel.ForEach(q, new ParallelOptions { MaxDegreeOfParallelism = 10 }, item =>
+                    await Task.Factory.StartNew(() => Parallel.ForEach((lista as List<home>), new ParallelOptions { MaxDegreeOfParallelism = 10 }, item =>
                     {
                         if (!string.IsNullOrEmpty(item.img_app))
                         {
@@ -1149,8 +1148,7 @@ namespace Telnevex
         public static bool ValidateEmail(string email)
         {
             string expression = "^[a-zA-Z0-9._%+-]+@[a-zA-Z0-9.-]+\\.[a-zA-Z]{2,4}$";
-            var regex = Regex.Match(email, expression);
-            return regex.Success;
+            return Regex.Match(email, expression).Success;
         }
 
         public static async Task<bool> PostLog(string msg, string severidad = "", string usuario = "")
