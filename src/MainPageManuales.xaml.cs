@@ -52,15 +52,15 @@ namespace Telnevex
                 gridHeader.Padding = new Thickness(5, 30, 5, 0);
             }
 
-            var stackMenu1 = new TapGestureRecognizer();
-            stackMenu1.Tapped += (object sender, EventArgs e) =>
+            var tapMenu = new TapGestureRecognizer();
+            tapMenu.Tapped += (object sender, EventArgs e) =>
             {
                 App.menu.IsPresented = true;
             };
 
-            imgMenu.GestureRecognizers.Add(stackMenu1);
-            var btnAtras = new TapGestureRecognizer();
-            btnAtras.Tapped += async (object s, EventArgs e) =>
+            imgMenu.GestureRecognizers.Add(tapMenu);
+            var tapBack = new TapGestureRecognizer();
+            tapBack.Tapped += async (object s, EventArgs e) =>
             {
                 // This undoes the Android scroll lock set in ShowDetalle. It runs on every back
                 // tap, whatever the level.
@@ -93,7 +93,7 @@ namespace Telnevex
                         break;
                 }
             };
-            btnBack.GestureRecognizers.Add(btnAtras);
+            btnBack.GestureRecognizers.Add(tapBack);
 
             ShowCategorias();
         }
@@ -336,8 +336,8 @@ namespace Telnevex
                     BackgroundColor = Color.FromHex(subcat.color)
                 };
 
-                var stackMenu1 = new TapGestureRecognizer();
-                stackMenu1.Tapped += (object s, System.EventArgs e) =>
+                var tapSubcategoria = new TapGestureRecognizer();
+                tapSubcategoria.Tapped += (object s, System.EventArgs e) =>
                 {
                     // nivel and id_subcategoria are set before rendering, so back from either the
                     // expanded list or the pages steps to level 1.
@@ -359,7 +359,7 @@ namespace Telnevex
                     }
                 };
 
-                cardFrame.GestureRecognizers.Add(stackMenu1);
+                cardFrame.GestureRecognizers.Add(tapSubcategoria);
 
                 return cardFrame;
             }
@@ -416,8 +416,8 @@ namespace Telnevex
                     };
 
 
-                    var stackMenu1 = new TapGestureRecognizer();
-                    stackMenu1.Tapped += (object s, System.EventArgs e) =>
+                    var tapDetalle = new TapGestureRecognizer();
+                    tapDetalle.Tapped += (object s, System.EventArgs e) =>
                     {
                         // Each foreach iteration captures its own detalle, so every row opens its
                         // own pages. nivel stays at 2, so back returns to the subcategory list.
@@ -425,7 +425,7 @@ namespace Telnevex
                         ShowDetalle();
                     };
 
-                    sh.GestureRecognizers.Add(stackMenu1);
+                    sh.GestureRecognizers.Add(tapDetalle);
                     stack.Children.Add(sh);
                 }
 
@@ -437,7 +437,7 @@ namespace Telnevex
             }
         }
 
-        private Frame DrawCategoria(manuales_cat cat, int heigth)
+        private Frame DrawCategoria(manuales_cat cat, int height)
         {
             try
             {
@@ -483,12 +483,12 @@ namespace Telnevex
                     }
                     ,
                     CornerRadius = 5,
-                    HeightRequest = heigth,
+                    HeightRequest = height,
                     BackgroundColor = Color.FromHex(cat.color)
                 };
 
-                var stackMenu1 = new TapGestureRecognizer();
-                stackMenu1.Tapped += (object s, System.EventArgs e) =>
+                var tapCategoria = new TapGestureRecognizer();
+                tapCategoria.Tapped += (object s, System.EventArgs e) =>
                 {
                     // The level and category are set before ShowSubcategorias reads id_categoria.
                     // addDetalle is reset so a later subcategory tap can expand its details.
@@ -498,7 +498,7 @@ namespace Telnevex
                     ShowSubcategorias();
                 };
 
-                cardFrame.GestureRecognizers.Add(stackMenu1);
+                cardFrame.GestureRecognizers.Add(tapCategoria);
 
                 return cardFrame;
             }

@@ -51,19 +51,19 @@ namespace Telnevex
             };
             imgMenu.GestureRecognizers.Add(tapGestureRecognizer);
 
-            var manualTapGestureRecognizer = new TapGestureRecognizer();
-            manualTapGestureRecognizer.Tapped += async (s, e) =>
+            var catalogoTapGestureRecognizer = new TapGestureRecognizer();
+            catalogoTapGestureRecognizer.Tapped += async (s, e) =>
             {
                 await Navigation.PushAsync(new MainPageCatalogo());
             };
-            frame1.GestureRecognizers.Add(manualTapGestureRecognizer);
+            frame1.GestureRecognizers.Add(catalogoTapGestureRecognizer);
 
-            var manual2TapGestureRecognizer = new TapGestureRecognizer();
-            manual2TapGestureRecognizer.Tapped += async (s, e) =>
+            var manualTapGestureRecognizer = new TapGestureRecognizer();
+            manualTapGestureRecognizer.Tapped += async (s, e) =>
             {
                 await Navigation.PushAsync(new MainPageManuales());
             };
-            frame2.GestureRecognizers.Add(manual2TapGestureRecognizer);
+            frame2.GestureRecognizers.Add(manualTapGestureRecognizer);
 
             var couponTapGestureRecognizer = new TapGestureRecognizer();
             couponTapGestureRecognizer.Tapped += async (s, e) =>
@@ -191,7 +191,7 @@ namespace Telnevex
         /// </summary>
         private void DrawGallery()
         {
-            List<galeria> lisItems01 = new List<galeria>();
+            List<galeria> listItems = new List<galeria>();
             List<home> list = null;
 
             list = App.Database.GetHomeList(false);
@@ -200,7 +200,7 @@ namespace Telnevex
             {
                 // The stream factory creates a fresh MemoryStream on each call, so the image can
                 // be loaded again from the same bytes.
-                lisItems01.Add(new galeria() {
+                listItems.Add(new galeria() {
                     source = img.imagen != null ? ImageSource.FromStream(() => new System.IO.MemoryStream(img.imagen)) : "imagen_faltante.jpg",
                 });
 
@@ -209,7 +209,7 @@ namespace Telnevex
             // The position is reset before the new items are assigned, so a refreshed gallery
             // starts at the first image.
             carouselView.Position = 0;
-            carouselView.ItemsSource = lisItems01;
+            carouselView.ItemsSource = listItems;
 
             // On Android the carousel gets 0.62 star and on other platforms 0.60, relative to the
             // menu rows.

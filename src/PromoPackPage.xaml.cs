@@ -115,9 +115,9 @@ namespace Telnevex
                 gridPacks.Children.Add(new CustomLabel() { Text = item.nombre, TextColor = Color.FromHex("#353A3E"), HorizontalTextAlignment = TextAlignment.Start, VerticalTextAlignment = TextAlignment.Center, HorizontalOptions = LayoutOptions.FillAndExpand, VerticalOptions = LayoutOptions.FillAndExpand, LineBreakMode = LineBreakMode.WordWrap, FontFamily = "Montserrat-Light", FontSize = Device.Idiom == TargetIdiom.Phone ? 12 : 18 }, 1, i);
                 gridPacks.Children.Add(new CustomLabel() { Text = item.canal, TextColor = Color.Gray, HorizontalTextAlignment = TextAlignment.Start, VerticalTextAlignment = TextAlignment.Center, HorizontalOptions = LayoutOptions.FillAndExpand, VerticalOptions = LayoutOptions.FillAndExpand, LineBreakMode = LineBreakMode.WordWrap, FontFamily = "Montserrat-Light", FontSize = Device.Idiom == TargetIdiom.Phone ? 12 : 18 }, 2, i);
                 
-                TapGestureRecognizer tapFotoDetalle = new TapGestureRecognizer();
+                TapGestureRecognizer tapPdf = new TapGestureRecognizer();
                 // The lambda captures this loop's item, so each eye icon opens its own pack's PDF.
-                tapFotoDetalle.Tapped += async (s, e) =>
+                tapPdf.Tapped += async (s, e) =>
                 {
                     try
                     {
@@ -152,7 +152,7 @@ namespace Telnevex
                 };
 
                 Frame frameWithTapGestureImagen = new Frame() { Content = new Image { Source = "ojo.png", HeightRequest = (Device.Idiom == TargetIdiom.Phone ? 15 : 25), HorizontalOptions = LayoutOptions.CenterAndExpand, VerticalOptions = LayoutOptions.CenterAndExpand }, HorizontalOptions = LayoutOptions.FillAndExpand, VerticalOptions = LayoutOptions.FillAndExpand, HasShadow = false, BackgroundColor = Color.Transparent };
-                frameWithTapGestureImagen.GestureRecognizers.Add(tapFotoDetalle);
+                frameWithTapGestureImagen.GestureRecognizers.Add(tapPdf);
                 gridPacks.Children.Add(frameWithTapGestureImagen, 3, i);
                 // Second increment moves to the divider row so the next pack starts two rows
                 // below.

@@ -34,8 +34,8 @@ namespace Telnevex
             };
             btnVolver.GestureRecognizers.Add(tapGestureRecognizerVolver);
 
-            var tapGestureRecognizerLogin = new TapGestureRecognizer();
-            tapGestureRecognizerLogin.Tapped += async (s, e) =>
+            var tapGestureRecognizerRegistro = new TapGestureRecognizer();
+            tapGestureRecognizerRegistro.Tapped += async (s, e) =>
             {
                 try
                 {
@@ -128,7 +128,7 @@ namespace Telnevex
                 }
 
             };
-            btnRegistro.GestureRecognizers.Add(tapGestureRecognizerLogin);
+            btnRegistro.GestureRecognizers.Add(tapGestureRecognizerRegistro);
         }
 
         private async System.Threading.Tasks.Task<bool> GetUsuarios()

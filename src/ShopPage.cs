@@ -33,14 +33,14 @@ namespace Telnevex
             // Logs a screen view under an event name built from the upper-cased country code.
             DependencyService.Get<IAnalyticsService>().LogEvent("event_" + App.Pais.ToUpper(), App.Pais.ToUpper(), "Pantalla de Compra");
 
-            var TapGestureRecognizer = new TapGestureRecognizer();
+            var tapBack = new TapGestureRecognizer();
 			// The back control pops this page, discarding all quantities and totals kept in its
 			// fields.
-			TapGestureRecognizer.Tapped += async (s, e) =>
+			tapBack.Tapped += async (s, e) =>
 			{
 				await Navigation.PopAsync();
 			};
-			btnBack.GestureRecognizers.Add(TapGestureRecognizer);
+			btnBack.GestureRecognizers.Add(tapBack);
 
 			ShowCategorias();
 
@@ -130,8 +130,8 @@ namespace Telnevex
 
 			f.Content = sl;
 
-			var TapGestureRecognizer = new TapGestureRecognizer();
-			TapGestureRecognizer.Tapped += (s, e) =>
+			var tapCategoria = new TapGestureRecognizer();
+			tapCategoria.Tapped += (s, e) =>
 			{
 				// nivel records 1 for a fixed-row tap and 2 for a subcategory tap.
 				nivel = hijo == true ? 2 : 1;
@@ -157,7 +157,7 @@ namespace Telnevex
 				}
 
 			};
-			f.GestureRecognizers.Add(TapGestureRecognizer);
+			f.GestureRecognizers.Add(tapCategoria);
 
 			return f;
 		}
@@ -283,8 +283,8 @@ namespace Telnevex
 				stackMenu.Children.Add(item2);
 
 				var confirmar = new Image { Margin = new Thickness(10), Source = "confirmar.png", HeightRequest = (Device.Idiom == TargetIdiom.Phone) ? 40 : 70, HorizontalOptions = LayoutOptions.Center };
-				var TapGestureRecognizer2 = new TapGestureRecognizer();
-				TapGestureRecognizer2.Tapped += async (s, e) =>
+				var tapConfirmar = new TapGestureRecognizer();
+				tapConfirmar.Tapped += async (s, e) =>
 				{
 
 					// Confirming requires at least one unit counted in itemsTotal across all
@@ -305,7 +305,7 @@ namespace Telnevex
 					await Navigation.PopAsync();
 
 				};
-				confirmar.GestureRecognizers.Add(TapGestureRecognizer2);
+				confirmar.GestureRecognizers.Add(tapConfirmar);
 				stackMenu.Children.Add(confirmar);
 			}
 		}
@@ -399,8 +399,8 @@ namespace Telnevex
 				WidthRequest = (Device.Idiom == TargetIdiom.Phone) ? 30 : 60
 			};
 
-			var TapGestureRecognizer = new TapGestureRecognizer();
-			TapGestureRecognizer.Tapped += (s, e) =>
+			var tapMas = new TapGestureRecognizer();
+			tapMas.Tapped += (s, e) =>
 			{
 				// The per-product quantity lives only in label4's text; it is parsed back on every
 				// tap and is lost when the product list is rebuilt.
@@ -416,10 +416,10 @@ namespace Telnevex
 				lblItems.Text = itemsTotal.ToString();
 				lblTotal.Text = precioTotal.ToString("N2");
 			};
-			mas.GestureRecognizers.Add(TapGestureRecognizer);
+			mas.GestureRecognizers.Add(tapMas);
 
-			var TapGestureRecognizer2 = new TapGestureRecognizer();
-			TapGestureRecognizer2.Tapped += (s, e) =>
+			var tapMenos = new TapGestureRecognizer();
+			tapMenos.Tapped += (s, e) =>
 			{
 				short numero = Convert.ToInt16(label4.Text);
 				// Quantity never goes below zero, so itemsTotal and precioTotal are only
@@ -436,7 +436,7 @@ namespace Telnevex
 				}
 				label4.Text = numero.ToString();
 			};
-			menos.GestureRecognizers.Add(TapGestureRecognizer2);
+			menos.GestureRecognizers.Add(tapMenos);
 
 			sl4.Children.Add(menos);
 			sl4.Children.Add(label4);
