@@ -158,12 +158,12 @@ namespace Telnevex {
 					// always requested from the Argentina root, whatever country was chosen
 					// earlier.
 					App.Pais = "ar";
-					string query = await RestService.CallRest_ (RestURL.configURI_, App.Token, string.Empty, "config", "GET", null);
+					string rest = await RestService.CallRest_ (RestURL.configURI_, App.Token, string.Empty, "config", "GET", null);
 
 					// A null or non-array response makes the foreach throw, which is caught below
 					// and returns false; the fields keep their defaults, so every country stays
 					// hidden and the update check falls back to "9.9.9".
-					var configs = JsonConvert.DeserializeObject<List<config>>(query);
+					var configs = JsonConvert.DeserializeObject<List<config>>(rest);
 
 					foreach (config config in configs) {
 						switch (config.id) {

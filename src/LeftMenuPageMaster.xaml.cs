@@ -113,8 +113,8 @@ namespace Telnevex
 
       // "ar" gets no suffix and "cl" maps to "_ch", so "cl" yields
       // "soporte_ch@support-desk.example" and "ar" yields "soporte@support-desk.example".
-      string pais = (App.Pais == "ar") ? string.Empty : "_" + App.Pais.Replace("cl","ch");
-      lblSoporte.Text = "soporte" + pais + "@support-desk.example";
+      string sufijoPais = (App.Pais == "ar") ? string.Empty : "_" + App.Pais.Replace("cl","ch");
+      lblSoporte.Text = "soporte" + sufijoPais + "@support-desk.example";
     }
 
     /// <summary>

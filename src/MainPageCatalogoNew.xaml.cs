@@ -114,10 +114,10 @@ namespace Telnevex
                         // Case-insensitive substring match over EAN, name, FERT, description and
                         // ERP. Null fields are skipped rather than matched. Example: "123" matches
                         // an EAN "7790123456". The search constructors below do not check ERP.
-                        List<productos_new> listasea = App.Database.GetCatalogoNew().Where(x => (x.ean != null && x.ean.ToLower().Contains(pResult.Text.ToLower())) || (x.nombre != null && x.nombre.ToLower().Contains(pResult.Text.ToLower())) || (x.fert != null && x.fert.ToLower().Contains(pResult.Text.ToLower())) || (x.descripcion != null && x.descripcion.ToLower().Contains(pResult.Text.ToLower())) || (x.erp != null && x.erp.ToLower().Contains(pResult.Text.ToLower()))).ToList();
+                        List<productos_new> resultados = App.Database.GetCatalogoNew().Where(x => (x.ean != null && x.ean.ToLower().Contains(pResult.Text.ToLower())) || (x.nombre != null && x.nombre.ToLower().Contains(pResult.Text.ToLower())) || (x.fert != null && x.fert.ToLower().Contains(pResult.Text.ToLower())) || (x.descripcion != null && x.descripcion.ToLower().Contains(pResult.Text.ToLower())) || (x.erp != null && x.erp.ToLower().Contains(pResult.Text.ToLower()))).ToList();
                         // Returning before ShowProductos keeps the current screen as it is when
                         // nothing matched.
-                        if (listasea.Count == 0)
+                        if (resultados.Count == 0)
                         {
                             UserDialogs.Instance.HideLoading();
                             await DisplayAlert("Telnevex", "La búsqueda no arrojó ningún resultado.", "Cerrar");
@@ -127,7 +127,7 @@ namespace Telnevex
                         // Search results go through the prod_search path, so no
                         // category/subcategory header is drawn. The stored ids and nivel are left
                         // unchanged.
-                        ShowProductos(listasea);
+                        ShowProductos(resultados);
                         UserDialogs.Instance.HideLoading();
                     }
                     catch (Exception ex)
@@ -228,15 +228,15 @@ namespace Telnevex
                 {
                     try
                     {
-                        List<productos_new> listasea = App.Database.GetCatalogoNew().Where(x => (x.ean != null && x.ean.ToLower().Contains(pResult.Text.ToLower())) || (x.nombre != null && x.nombre.ToLower().Contains(pResult.Text.ToLower())) || (x.fert != null && x.fert.ToLower().Contains(pResult.Text.ToLower())) || (x.descripcion != null && x.descripcion.ToLower().Contains(pResult.Text.ToLower()))).ToList();
-                        if (listasea.Count == 0)
+                        List<productos_new> resultados = App.Database.GetCatalogoNew().Where(x => (x.ean != null && x.ean.ToLower().Contains(pResult.Text.ToLower())) || (x.nombre != null && x.nombre.ToLower().Contains(pResult.Text.ToLower())) || (x.fert != null && x.fert.ToLower().Contains(pResult.Text.ToLower())) || (x.descripcion != null && x.descripcion.ToLower().Contains(pResult.Text.ToLower()))).ToList();
+                        if (resultados.Count == 0)
                         {
                             UserDialogs.Instance.HideLoading();
                             await DisplayAlert("Telnevex", "La búsqueda no arrojó ningún resultado.", "Cerrar");
                             return;
                         }
 
-                        ShowProductos(listasea);
+                        ShowProductos(resultados);
                         UserDialogs.Instance.HideLoading();
                     }
                     catch (Exception ex)
@@ -312,15 +312,15 @@ namespace Telnevex
                 {
                     try
                     {
-                        List<productos_new> listasea = App.Database.GetCatalogoNew().Where(x => (x.ean != null && x.ean.ToLower().Contains(pResult.Text.ToLower())) || (x.nombre != null && x.nombre.ToLower().Contains(pResult.Text.ToLower())) || (x.fert != null && x.fert.ToLower().Contains(pResult.Text.ToLower())) || (x.descripcion != null && x.descripcion.ToLower().Contains(pResult.Text.ToLower()))).ToList();
-                        if (listasea.Count == 0)
+                        List<productos_new> resultados = App.Database.GetCatalogoNew().Where(x => (x.ean != null && x.ean.ToLower().Contains(pResult.Text.ToLower())) || (x.nombre != null && x.nombre.ToLower().Contains(pResult.Text.ToLower())) || (x.fert != null && x.fert.ToLower().Contains(pResult.Text.ToLower())) || (x.descripcion != null && x.descripcion.ToLower().Contains(pResult.Text.ToLower()))).ToList();
+                        if (resultados.Count == 0)
                         {
                             UserDialogs.Instance.HideLoading();
                             await DisplayAlert("Telnevex", "La búsqueda no arrojó ningún resultado.", "Cerrar");
                             return;
                         }
 
-                        ShowProductos(listasea);
+                        ShowProductos(resultados);
                     }
                     catch (Exception ex)
                     {
@@ -932,10 +932,10 @@ namespace Telnevex
             prodLabelDesc.HorizontalOptions = LayoutOptions.FillAndExpand;
             prodLabelDesc.HorizontalTextAlignment = TextAlignment.Center;
 
-            StackLayout relleano = new StackLayout();
-            relleano.Spacing = Device.Idiom == TargetIdiom.Tablet ? 5 : 10;
-            relleano.Orientation = StackOrientation.Horizontal;
-            relleano.HorizontalOptions = LayoutOptions.CenterAndExpand;
+            StackLayout relleno = new StackLayout();
+            relleno.Spacing = Device.Idiom == TargetIdiom.Tablet ? 5 : 10;
+            relleno.Orientation = StackOrientation.Horizontal;
+            relleno.HorizontalOptions = LayoutOptions.CenterAndExpand;
 
             // Obteniendo las imagenes del producto
             List<producto_imagen> images = App.Database.GetImagenes(item.ean, false);
@@ -1125,8 +1125,8 @@ namespace Telnevex
             };
             labelCluster.GestureRecognizers.Add(gestCluster);
 
-            Image precio = new Image { Source = "lupa_precio.png", WidthRequest = 15 };
-            precio.GestureRecognizers.Add(gestCluster);
+            Image lupaCluster = new Image { Source = "lupa_precio.png", WidthRequest = 15 };
+            lupaCluster.GestureRecognizers.Add(gestCluster);
 
             // Ean
             StackLayout eanNuevo = new StackLayout { Spacing = 0, HorizontalOptions = LayoutOptions.FillAndExpand };
@@ -1177,7 +1177,7 @@ namespace Telnevex
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 Children = {
                     labelCluster,
-                    precio
+                    lupaCluster
                 }
             });
 
@@ -1355,8 +1355,8 @@ namespace Telnevex
             labelClusterSap.VerticalOptions = LayoutOptions.Start;
             labelClusterSap.GestureRecognizers.Add(gestCluster);
 
-            Image precioSap = new Image { Source = "lupa_precio.png", WidthRequest = 15 };
-            precioSap.GestureRecognizers.Add(gestCluster);
+            Image lupaClusterSap = new Image { Source = "lupa_precio.png", WidthRequest = 15 };
+            lupaClusterSap.GestureRecognizers.Add(gestCluster);
 
             StackLayout sapCluster = new StackLayout { Spacing = 0, HorizontalOptions = LayoutOptions.FillAndExpand };
             sapCluster.Children.Add(new CustomLabel
@@ -1384,7 +1384,7 @@ namespace Telnevex
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 Children = {
                     labelClusterSap,
-                    precioSap
+                    lupaClusterSap
                 }
             });
 
@@ -1504,8 +1504,8 @@ namespace Telnevex
             });
 
             // UPB - UNIDADES
-            StackLayout epsNuevoUpb = new StackLayout { Spacing = 0, HorizontalOptions = LayoutOptions.FillAndExpand };
-            epsNuevoUpb.Children.Add(new CustomLabel
+            StackLayout upbPrecio = new StackLayout { Spacing = 0, HorizontalOptions = LayoutOptions.FillAndExpand };
+            upbPrecio.Children.Add(new CustomLabel
             {
                 Text = "UPB",
                 FontSize = Device.Idiom == TargetIdiom.Tablet ? 14 : 20,
@@ -1514,7 +1514,7 @@ namespace Telnevex
                 HorizontalOptions = LayoutOptions.Start,
                 HorizontalTextAlignment = TextAlignment.Start
             });
-            epsNuevoUpb.Children.Add(new CustomLabel
+            upbPrecio.Children.Add(new CustomLabel
             {
                 Text = ReplaceEmpty(item.unidades),
                 FontSize = Device.Idiom == TargetIdiom.Tablet ? 14 : 20,
@@ -1524,8 +1524,8 @@ namespace Telnevex
                 HorizontalTextAlignment = TextAlignment.Start
             });
 
-            epsNuevoUpb.Children.Add(new BoxView { Color = Color.FromHex("#ffffff"), HeightRequest = Device.Idiom == TargetIdiom.Tablet ? 10 : 25, HorizontalOptions = LayoutOptions.Center });
-            epsNuevoUpb.Children.Add(new StackLayout {
+            upbPrecio.Children.Add(new BoxView { Color = Color.FromHex("#ffffff"), HeightRequest = Device.Idiom == TargetIdiom.Tablet ? 10 : 25, HorizontalOptions = LayoutOptions.Center });
+            upbPrecio.Children.Add(new StackLayout {
                 Orientation = StackOrientation.Horizontal,
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 Children = {
@@ -1541,7 +1541,7 @@ namespace Telnevex
                 }
             });
 
-            epsNuevoUpb.Children.Add(new CustomLabel
+            upbPrecio.Children.Add(new CustomLabel
             {
                 Text = ReplaceEmpty(item.precio),
                 FontSize = Device.Idiom == TargetIdiom.Tablet ? 14 : 20,
@@ -1552,8 +1552,8 @@ namespace Telnevex
             });
 
             // ERP CL
-            StackLayout eanNuevoUpbErp = new StackLayout { Spacing = 0, HorizontalOptions = LayoutOptions.FillAndExpand };
-            eanNuevoUpbErp.Children.Add(new CustomLabel
+            StackLayout erp = new StackLayout { Spacing = 0, HorizontalOptions = LayoutOptions.FillAndExpand };
+            erp.Children.Add(new CustomLabel
             {
                 Text = "ERP",
                 FontSize = Device.Idiom == TargetIdiom.Tablet ? 14 : 20,
@@ -1562,7 +1562,7 @@ namespace Telnevex
                 HorizontalOptions = LayoutOptions.Start,
                 HorizontalTextAlignment = TextAlignment.Start
             });
-            eanNuevoUpbErp.Children.Add(new CustomLabel
+            erp.Children.Add(new CustomLabel
             {
                 Text = ReplaceEmpty(item.erp),
                 FontSize = Device.Idiom == TargetIdiom.Tablet ? 14 : 20,
@@ -1598,7 +1598,7 @@ namespace Telnevex
                     VerticalOptions = LayoutOptions.FillAndExpand
                 }
             );
-            eanNuevoUpbStack.Children.Add(App.Pais == "ar" ? dunUpb : App.Pais == "cl" ? eanNuevoUpbErp : epsNuevoUpb);
+            eanNuevoUpbStack.Children.Add(App.Pais == "ar" ? dunUpb : App.Pais == "cl" ? erp : upbPrecio);
 
 
             // Compartir imagen

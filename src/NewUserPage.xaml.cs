@@ -30,8 +30,8 @@ namespace Telnevex
             lineaContraseña.IsVisible = Xamarin.Forms.Device.RuntimePlatform == "iOS" ? true : false;
             lineaPais.IsVisible = Xamarin.Forms.Device.RuntimePlatform == "iOS" ? true : false;
 
-            var colaborador = App.Pais != "ar" ? "_" + App.Pais.Replace("cl", "ch") : string.Empty;
-            lblMail.Text = "Escribenos a soporte" + colaborador + "@ventas-app.example";
+            var sufijoPais = App.Pais != "ar" ? "_" + App.Pais.Replace("cl", "ch") : string.Empty;
+            lblMail.Text = "Escribenos a soporte" + sufijoPais + "@ventas-app.example";
             var tgr = new TapGestureRecognizer();
 
             tgr.Tapped += async (s, e) =>

@@ -188,9 +188,9 @@ namespace Telnevex
                         // so they are not lost when the table is cleared. Brands new on the server
                         // are appended below without an image. Brands missing from the server are
                         // dropped.
-                        resMarcas = resMarcas.Join(marcas_db, record => record.id, upload => upload.id, (record, upload) =>
+                        resMarcas = resMarcas.Join(marcas_db, record => record.id, stored => stored.id, (record, stored) =>
                         {
-                            record.imagen = upload.imagen;
+                            record.imagen = stored.imagen;
                             return record;
                         }).ToList();
                         if (marcas_new.Count > 0) { resMarcas.AddRange(marcas_new); }
@@ -258,8 +258,8 @@ namespace Telnevex
                         // A max id of 0 means the local catalog is empty. All products are
                         // inserted at once, and only this path downloads the product, brand,
                         // category and home images.
-                        int catSync = App.Database.GetCatalogoMaxId();
-                        if (catSync == 0)
+                        int catalogoMaxId = App.Database.GetCatalogoMaxId();
+                        if (catalogoMaxId == 0)
                         {
                             App.Database.SaveAllItems(resCatalogo);
                             App.Database.UpdateItem(new catalogo_sync { id = 0, fecha = DateTime.Now });
@@ -270,7 +270,7 @@ namespace Telnevex
                         {
                             // Only products whose record_update is later than the last sync are
                             // considered for insert or update.
-                            var recordsToUpd = resCatalogo.Where(x => x.record_update > ultSync).ToList();
+                            var changedRecords = resCatalogo.Where(x => x.record_update > ultSync).ToList();
                             var recordsToUpdate = new List<productos>();
                             var recordsToAdd = new List<productos>();
 
@@ -279,14 +279,14 @@ namespace Telnevex
                             // Local products whose id no longer comes from the server are deleted.
                             // This runs over the whole server list, not just the changed records.
                             var catToDel = catalogo.Where(x => !resCatalogo.Any(x2 => x2.id == x.id)).ToList();
-                            foreach (var drel in catToDel) { App.Database.DeleteItem(drel); }
+                            foreach (var item in catToDel) { App.Database.DeleteItem(item); }
 
-                            foreach (var prod in recordsToUpd)
+                            foreach (var prod in changedRecords)
                             {
                                 // An id above the largest local id cannot be stored yet, so it is
                                 // inserted without a lookup. A lower id not found locally is also
                                 // inserted.
-                                if (prod.id > catSync) { recordsToAdd.Add(prod); continue; }
+                                if (prod.id > catalogoMaxId) { recordsToAdd.Add(prod); continue; }
                                 var cat = catalogo.Where(x => x.id == prod.id).FirstOrDefault();
                                 if (cat == null) { recordsToAdd.Add(prod); continue; }
                                 recordsToUpdate.Add(prod);

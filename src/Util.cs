@@ -797,14 +797,14 @@ namespace Telnevex
                                 {
                                     // The launch image is assumed to sit at the same path as img1,
                                     // with the "jerarquia" segment replaced by "lanzamientos".
-                                    var img3 = item.img1.Replace("jerarquia", "lanzamientos");
-                                    image = DownloadImage(img3);
+                                    var imgLanzamiento = item.img1.Replace("jerarquia", "lanzamientos");
+                                    image = DownloadImage(imgLanzamiento);
                                     if (image != null)
                                     {
                                         item.lanzamiento = image;
                                         System.Threading.Interlocked.Add(ref total, image.Length);
                                         App.Database.UpdateItem(item);
-                                        Console.WriteLine(img3 + " - bytes: " + image.Length.ToString() + " -> " + DateTime.Now.ToLongDateString() + " " + DateTime.Now.ToLongTimeString());
+                                        Console.WriteLine(imgLanzamiento + " - bytes: " + image.Length.ToString() + " -> " + DateTime.Now.ToLongDateString() + " " + DateTime.Now.ToLongTimeString());
                                     }
                                 }
                             }
@@ -929,8 +929,8 @@ namespace Telnevex
                             // subcategory row itself.
                             byte[] image = null;
                             var fileName = "";
-                            var dbIm = new Uri(RestURL.rootURI + item.img3);
-                            fileName = Path.GetFileName(dbIm.AbsolutePath);
+                            var uri = new Uri(RestURL.rootURI + item.img3);
+                            fileName = Path.GetFileName(uri.AbsolutePath);
 
                             if (item.paginas > 1)
                             {
@@ -1033,8 +1033,8 @@ namespace Telnevex
                         {
                             byte[] image = null;
                             var fileName = "";
-                            var dbIm = new Uri(RestURL.rootURI + item.img2.Trim());
-                            fileName = Path.GetFileName(dbIm.AbsolutePath);
+                            var uri = new Uri(RestURL.rootURI + item.img2.Trim());
+                            fileName = Path.GetFileName(uri.AbsolutePath);
 
                             if (item.paginas > 1)
                             {
